@@ -1,0 +1,6 @@
+namespace SolveLor.LiteDb;
+
+public class LiteDbOptions
+{
+    public string? LocalDatabase { get; set; }
+}

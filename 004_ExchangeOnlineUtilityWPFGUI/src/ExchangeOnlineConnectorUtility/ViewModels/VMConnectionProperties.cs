@@ -1,0 +1,4 @@
+namespace ExchangeOnlineUtilityWPFGUI.ViewModels
+{
+    public enum DialogType { Query, Error }
+}

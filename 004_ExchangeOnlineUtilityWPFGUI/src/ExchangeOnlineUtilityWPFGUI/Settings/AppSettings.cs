@@ -1,0 +1,9 @@
+namespace ExchangeOnlineUtilityWPFGUI.Settings
+{
+    public class AppSettings
+    {
+        public string Environment { get; set; }
+
+        public string Culture { get; set; }
+    }
+}

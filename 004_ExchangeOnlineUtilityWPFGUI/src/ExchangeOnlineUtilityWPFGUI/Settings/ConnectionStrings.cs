@@ -1,0 +1,7 @@
+namespace ExchangeOnlineUtilityWPFGUI.Settings
+{
+    public class ConnectionStrings
+    {
+        public string LocalDataBase { get; set; }
+    }
+}
