@@ -14,7 +14,7 @@ namespace EllaNo.Core
     public class MSALUIUserRegistration
     {
         // Should be consistent
-        private static String APP_CLIENT_ID = "YOUR_CLIENT_ID";
+        private static String APP_CLIENT_ID = "28556463-b815-4370-a0c1-110220142e83";
 
         private static readonly String[] AZURE_APP_SCOPE = new string[] { "https://outlook.office.com/SMTP.Send", "https://outlook.office.com/POP.AccessAsUser.All", "offline_access" };
 

@@ -9,7 +9,7 @@ namespace EllaNo.Core
 {
     internal static class MSALUserCache
     {
-        private static string APP_CLIENT_ID = "YOUR_APP_CLIENT_ID";
+        private static string APP_CLIENT_ID = "28556463-b815-4370-a0c1-110220142e83";
         private static readonly string[] AZURE_APP_SCOPE = { "https://outlook.office.com/SMTP.Send", "https://outlook.office.com/POP.AccessAsUser.All", "offline_access"};
         private static string CACHE_FILE_PATH = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + $"\\ExchangeConnectorUtility\\tokens\\msalcache.dat";
 
@@ -186,8 +186,8 @@ namespace EllaNo.Core
                        ?? "Unknown";
                 accessToken = result.AccessToken;
                 var account = result.Account;
-                dynamic? response = result.AccountUpdatedByBroker;
-                refreshToken = response.refresh_token;
+                // MSAL keeps the refresh token in its cache; it is read from the token response's extra parameters when the issuer returns it there.
+                refreshToken = result.AdditionalResponseParameters?.GetValueOrDefault("refresh_token") ?? "";
             }
             catch
             {

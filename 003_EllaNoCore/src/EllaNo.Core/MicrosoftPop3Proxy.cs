@@ -1,3 +1,4 @@
+using MailKit;
 using MailKit.Net.Pop3;
 using System.Text;
 using MailKit.Security;
@@ -362,12 +363,12 @@ namespace EllaNo.Core
             }
 
             // Connect
-            string server_ip = "outlook.office365.com";
+            string server_ip = MicrosoftMailServers.Pop3Host ?? "outlook.office365.com";
             if ((server_ip.Length != 0) || (server_ip != null))
             {
                 try
                 {
-                    _pop3Client.Connect(server_ip, DEFAULT_POP3_PORT, SecureSocketOptions.Auto); ;
+                    _pop3Client.Connect(server_ip, MicrosoftMailServers.Pop3Port ?? DEFAULT_POP3_PORT, SecureSocketOptions.Auto); ;
                     if (!_pop3Client.IsConnected)
                     {
                         logger.LogError("Could not connect to " + server_ip + $". (user: {username})");

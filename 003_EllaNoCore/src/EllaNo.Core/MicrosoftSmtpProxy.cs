@@ -53,7 +53,7 @@ namespace EllaNo.Core
 
         public bool Connect()
         {
-            int port = 587;
+            int port = MicrosoftMailServers.SmtpPort ?? 587;
 
             // Determine host for personal or Microsoft 365 accounts
             String hostname = null;
@@ -72,6 +72,7 @@ namespace EllaNo.Core
                 logger.LogWarning("Using 365 Account. Connecting to smtp.office365.outlook.com");
                 hostname = "smtp.office365.com";
             }
+            hostname = MicrosoftMailServers.SmtpHost ?? hostname;
 
             try
             {

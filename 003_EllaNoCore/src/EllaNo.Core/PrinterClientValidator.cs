@@ -73,7 +73,7 @@ namespace EllaNo.Core
                 {
                     httpClient.Timeout = TimeSpan.FromMilliseconds(Timeout);
 
-                    var soapUrl = $"https://{clientIPAddress}:9091/ws/km-wsdl/information/device_information";
+                    var soapUrl = $"{(UseTLS ? "https" : "http")}://{clientIPAddress}:{Port}/ws/km-wsdl/information/device_information";
 
                     var soapEnvelope =
             @"<?xml version=""1.0"" encoding=""utf-8""?>

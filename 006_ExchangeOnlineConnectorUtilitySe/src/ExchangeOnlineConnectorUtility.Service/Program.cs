@@ -72,6 +72,9 @@ namespace ExchangeOnlineConnectorUtility.Service
 
             // Register SoapSettings
             services.Configure<SoapSettings>(Configuration?.GetSection("SoapSettingStrings"));
+
+            // Register the Microsoft mail servers the proxies reach
+            services.Configure<MicrosoftServerSettings>(Configuration?.GetSection("MicrosoftServerSettingStrings"));
         }
     }
 
@@ -90,5 +93,13 @@ namespace ExchangeOnlineConnectorUtility.Service
         public int? Port { get; set; }
         public bool? UseTLS { get; set; }
         public int? Timeout { get; set; }
+    }
+
+    public class MicrosoftServerSettings
+    {
+        public string? Pop3Host { get; set; }
+        public int? Pop3Port { get; set; }
+        public string? SmtpHost { get; set; }
+        public int? SmtpPort { get; set; }
     }
 }

@@ -4,16 +4,10 @@ using System.Net.Sockets;
 using System.Security;
 using System.Text.Json;
 using SolveLor.Entities.Models;
-using SolveLor.LiteDb.Concretions;
 using EllaNo.Core;
 using EllaNo.Core.Enums;
 using EllaNo.Core.Interfaces;
 using EllaNo.Core.Shared;
-using EoUT.Service;
-using EllaNo.Resource;
-using EllaNo.Resource.Types;
-using SolveLor.Entities.Types;
-using EllaNo.Core.Exceptions;
 using SolveLor.Service;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Options;
@@ -383,8 +377,8 @@ public class IntegrationServiceCoordinator
                                 await ss.WriteStringAsync(delUserResJson ?? "");
                                 continue;
                             case "token-cache-read":
-                                var tokenCacheReadLogger = new Logger(LogAppComponent.Server, LogAppArea.Persistence);
-                                tokenCacheReadLogger.SetLoggingLevel(LogLevels.WARNING);
+                                var tokenCacheReadLogger = new Logger(LogAppComponent.Service, LogAppArea.Persistence);
+                                tokenCacheReadLogger.SetLoggingLevel(LogLevels.Warning);
                                 string cacheDataStr = ReadTokenCacheStr();
                                 var tokenCacheReadResponse = new ServiceOperationResponse(true);
                                 tokenCacheReadResponse.Data = cacheDataStr;
@@ -392,8 +386,8 @@ public class IntegrationServiceCoordinator
                                 await ss.WriteStringAsync(tokenCacheReadResponseJson ?? "");
                                 continue;
                             case "token-cache-write":
-                                var tokenCacheWriteLogger = new Logger(LogAppComponent.Server, LogAppArea.Persistence);
-                                tokenCacheWriteLogger.SetLoggingLevel(LogLevels.WARNING);
+                                var tokenCacheWriteLogger = new Logger(LogAppComponent.Service, LogAppArea.Persistence);
+                                tokenCacheWriteLogger.SetLoggingLevel(LogLevels.Warning);
                                 if (clientReq.Payload == String.Empty || clientReq.Payload == "")
                                 {
                                     Program.Logger.LogError("Empty token cache provided");
@@ -450,6 +444,7 @@ public class IntegrationServiceCoordinator
         try
         {
             ConfigureSOAPClient();
+            ConfigureMicrosoftServers();
 
             var host = Dns.GetHostName();
             string? ipAddr = Dns.GetHostEntry(host)
@@ -597,7 +592,7 @@ public class IntegrationServiceCoordinator
             if (server == null)
             {
                 Program.Logger.LogFatal("Server is null when it should never be null! Failed to start server");
-                return ServerResult.InterfaceNotConfigured;
+                return ServerResult.NotConfigured;
             }
             mailServer.Configure(
                 server.IPV4Address,
@@ -611,22 +606,22 @@ public class IntegrationServiceCoordinator
             success = mailServer.StartServer();
             switch (success)
             {
-                case ServerResult.PopPortInUse:
+                case ServerResult.POP3PortInUse:
                     Program.Logger.LogError($"Server did not start since POP3 port {server.PopPortNumber} already in use.");
                     break;
-                case ServerResult.SmtpPortInUse:
+                case ServerResult.SMTPPortInUse:
                     Program.Logger.LogError($"Server did not start since SMTP port {server.SmtpPortNumber} already in use");
                     break;
-                case ServerResult.InterfaceBindingFailure:
+                case ServerResult.WrongAddress:
                     Program.Logger.LogError($"Server did not start since server cannot bind to specified IP or hostname");
                     break;
-                case ServerResult.InterfaceNotConfigured:
+                case ServerResult.NotConfigured:
                     Program.Logger.LogError($"Server did not start since it is not configured");
                     break;
-                case ServerResult.InvalidCertificatePassword:
+                case ServerResult.TLSCertificate:
                     Program.Logger.LogError($"Server did not start since TLS certificate issue occurred.");
                     break;
-                case ServerResult.StopFailure:
+                case ServerResult.OtherError:
                     Program.Logger.LogError("Server did not start successfully due to other error.");
                     break;
                 case ServerResult.Success:
@@ -639,7 +634,7 @@ public class IntegrationServiceCoordinator
         catch (Exception ex)
         {
             Program.Logger.LogError("Exception: " + ex.Message);
-            return ServerResult.StopFailure;
+            return ServerResult.OtherError;
         }
         return success;
     }
@@ -858,6 +853,12 @@ public class IntegrationServiceCoordinator
     {
         var config = (Program.ServiceProvider?.GetService(typeof(IOptions<SoapSettings>)) as IOptions<SoapSettings>).Value;
         PrinterClientValidator.Configure(config.Port, config.UseTLS, config.Timeout);
+    }
+
+    private void ConfigureMicrosoftServers()
+    {
+        var config = (Program.ServiceProvider?.GetService(typeof(IOptions<MicrosoftServerSettings>)) as IOptions<MicrosoftServerSettings>).Value;
+        MicrosoftMailServers.Configure(config.Pop3Host, config.Pop3Port, config.SmtpHost, config.SmtpPort);
     }
 
     private string Normalize(string thumbprint)

@@ -1,7 +1,6 @@
 using EllaNo.Core.Enums;
 using EllaNo.Core.Interfaces;
 using LumiSoft.Net;
-using LumiSoft.Net.IO;
 using LumiSoft.Net.POP3.Server;
 using LumiSoft.Net.SMTP;
 using LumiSoft.Net.SMTP.Server;
@@ -110,7 +109,7 @@ namespace EllaNo.Core
                     if (ipAddressIsHostName)
                     {
                         //attempt to bind to all IP addresses associated with the hostname
-                        if(_pop3Mode == MailServerSecurityMode.Unsecure)
+                        if(_pop3Mode == MailServerSecurityMode.None)
                         {
                             foreach(var hostAddress in ipAddressHostEntry!)
                             {
@@ -135,7 +134,7 @@ namespace EllaNo.Core
                     else
                     {
                         IPAddress ipAddress = IPAddress.Parse(_serverAddress);
-                        if (_pop3Mode == MailServerSecurityMode.Unsecure)
+                        if (_pop3Mode == MailServerSecurityMode.None)
                         {
                             IPBindInfo? bind = new IPBindInfo(hostName, BindInfoProtocol.TCP, ipAddress, _pop3Port);
                             bindings.Add(bind);
@@ -187,7 +186,7 @@ namespace EllaNo.Core
                     if (ipAddressIsHostName)
                     {
                         //attempt to bind to all IP addresses associated with the hostname
-                        if (_smtpMode == MailServerSecurityMode.Unsecure)
+                        if (_smtpMode == MailServerSecurityMode.None)
                         {
                             foreach (var hostAddress in ipAddressHostEntry!)
                             {
@@ -211,7 +210,7 @@ namespace EllaNo.Core
                     else
                     {
                         IPAddress ipAddress = IPAddress.Parse(_serverAddress);
-                        if (_smtpMode == MailServerSecurityMode.Unsecure)
+                        if (_smtpMode == MailServerSecurityMode.None)
                         {
                             IPBindInfo bind = new IPBindInfo(hostName, BindInfoProtocol.TCP, ipAddress, _smtpPort);
                             bindings.Add(bind);

@@ -1,0 +1,6 @@
+namespace SolveLor.Entities.Models;
+
+public abstract class BaseEntity
+{
+    public int Id { get; set; }
+}

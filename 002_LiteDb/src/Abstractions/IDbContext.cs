@@ -1,0 +1,6 @@
+namespace SolveLor.Abstractions;
+
+public interface IDbContext<T>
+{
+    T Database { get; }
+}

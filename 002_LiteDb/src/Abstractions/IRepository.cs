@@ -1,0 +1,6 @@
+namespace SolveLor.Abstractions;
+
+public interface IRepository<T>
+{
+    T Repository { get; }
+}

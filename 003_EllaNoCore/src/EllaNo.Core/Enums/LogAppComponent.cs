@@ -1,0 +1,9 @@
+namespace EllaNo.Core.Enums;
+
+public enum LogAppComponent
+{
+    Service,
+    UI,
+    Both,
+    IPC,
+}

@@ -1,0 +1,12 @@
+using LumiSoft.Net.TCP;
+
+namespace LumiSoft.Net.SMTP.Server
+{
+    /// <summary>
+    /// SMTP server: a TCP server whose sessions speak SMTP.
+    /// </summary>
+    public class SMTP_Server : TCP_Server<SMTP_Session>
+    {
+        public string GreetingText { get; set; } = "";
+    }
+}
