@@ -19,11 +19,9 @@ using System.Runtime.InteropServices;
 using System.Windows.Data;
 using System.Linq;
 using static System.Windows.Application;
-using ExchangeOnlineUtilityWPFGUI.Ioc;
 using ExchangeOnlineUtilityWPFGUI.Views;
 using System.Runtime.InteropServices.Marshalling;
 using Microsoft.Extensions.DependencyInjection;
-using ExchangeOnlineUtilityWPFGUI.Views.Dialogs;
 
 namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 {
@@ -217,7 +215,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                         var dSuccess = await NamedPipeClient.DeleteUsers(mapper.Map<List<SolveLor.Entities.Models.User>>(modifyUsers));
 
                         // Error occurred when deleting
-                        if (dSuccess.Status == ServiceOperationResultStatus.CommunicationError)
+                        if (dSuccess.Status == ServiceOperationResultStatus.ServiceDown)
                         {
                             PopupDialogViewModel? popupEntry = App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>()!;
                             popupEntry.SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
@@ -312,7 +310,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                         ServiceOperationResponse result = await NamedPipeClient.CreateNewUser(mapper.Map<SolveLor.Entities.Models.User>(newUser));
 
                         // Error occurred when adding user
-                        if (result.Status == ServiceOperationResultStatus.CommunicationError)
+                        if (result.Status == ServiceOperationResultStatus.ServiceDown)
                         {
                             PopupDialogViewModel? popupEntry = App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>()!;
                             popupEntry.SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
@@ -402,7 +400,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                             var operationResult = await NamedPipeClient.EditUser(mapper.Map<SolveLor.Entities.Models.User>(userToModify));
 
                             // Error occurred when modifying the user
-                            if (operationResult.Status == ServiceOperationResultStatus.CommunicationError)
+                            if (operationResult.Status == ServiceOperationResultStatus.ServiceDown)
                             {
                                 PopupDialogViewModel? popupEntry = App.Current!.ServiceProvider!.GetRequiredService<PopupDialogViewModel>()!;
                                 popupEntry.SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
@@ -457,7 +455,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                     var editResult = await NamedPipeClient.EditUser(mapper.Map<SolveLor.Entities.Models.User>(user));
 
                     // Service unreachable, the list is left as it is
-                    if (editResult.Status == ServiceOperationResultStatus.CommunicationError)
+                    if (editResult.Status == ServiceOperationResultStatus.ServiceDown)
                     {
                         PopupDialogViewModel? popupEntry = App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>()!;
                         popupEntry.SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
@@ -529,12 +527,12 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
             {
                 ServiceOperationResponse operationResult = await NamedPipeClient.GetAllUsers();
 
-                if (operationResult.Status == ServiceOperationResultStatus.CommunicationError)
+                if (operationResult.Status == ServiceOperationResultStatus.ServiceDown)
                 {
                     return;
                 }
 
-                if (operationResult.Status == ServiceOperationResultStatus.Success)
+                if (operationResult.Status == ServiceOperationResultStatus.OK)
                 { 
                     var users = JsonSerializer.Deserialize<List<SolveLor.Entities.Models.User>>(operationResult.Data);
                     Users = mapper.Map<List<UserModel>>(users).ToObservableCollection();

@@ -168,7 +168,7 @@ public partial class AddServerViewModel : BaseViewModel
 
     public bool CanImport()
     {
-        if (PopMode == MailServerSecurityMode.Off && SmtpMode == MailServerSecurityMode.Off)
+        if (PopMode == MailServerSecurityMode.None && SmtpMode == MailServerSecurityMode.None)
         {
             SetProperty(ref certificatePath, null);
             CertificatePath = string.Empty;
@@ -176,7 +176,7 @@ public partial class AddServerViewModel : BaseViewModel
             ((ServerModel)ModelInstance).CertificatePassword = null;
         }
 
-        IsSecured = PopMode != MailServerSecurityMode.Off || SmtpMode != MailServerSecurityMode.Off;
+        IsSecured = PopMode != MailServerSecurityMode.None || SmtpMode != MailServerSecurityMode.None;
 
         return IsSecured && !IsImporting;
     }

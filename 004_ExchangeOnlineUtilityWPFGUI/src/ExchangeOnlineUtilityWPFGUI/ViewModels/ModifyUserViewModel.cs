@@ -139,13 +139,13 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 
             //Check if username selected is already in use and not the original username
             ServiceOperationResponse loginCheckConn = await NamedPipeClient.CheckExistingUsername(LoginUsername);
-            if (loginCheckConn.Status == ServiceOperationResultStatus.CONNECTION_FAILURE)
+            if (loginCheckConn.Status == ServiceOperationResultStatus.ServiceDown)
             {
                 App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>().SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
                 await DialogHost.Show(App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>(), ErrorModifyUserDialogManagerIdentifier);
                 return;
             }
-            else if(loginCheckConn.Status == ServiceOperationResultStatus.COMPLETED)
+            else if(loginCheckConn.Status == ServiceOperationResultStatus.OK)
             {
                 DataCheckUserExists? checkResult = JsonSerializer.Deserialize<DataCheckUserExists>(loginCheckConn.Data);
                 
@@ -174,7 +174,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
             {
                 //Verify current from database
                 ServiceOperationResponse passwordCheckConn = await NamedPipeClient.GetUsersHashPassword(Email);
-                if (passwordCheckConn.Status == ServiceOperationResultStatus.CONNECTION_FAILURE)
+                if (passwordCheckConn.Status == ServiceOperationResultStatus.ServiceDown)
                 {
                     App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>().SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
                     await DialogHost.Show(App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>(), ErrorModifyUserDialogManagerIdentifier);

@@ -35,7 +35,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
         private Brush _statusColor = Brushes.Gray;
 
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
-        private Logger logger = new(LogAppComponent.GUI, LogAppArea.VIEW_MODEL);
+        private Logger logger = new(LogAppComponent.UI, LogAppArea.VIEW_MODEL);
         private IMapper mapper;
 
         [ObservableProperty]
@@ -55,7 +55,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
             // Initialize Internationalization
             App.Current.RefreshCurrentCulture();
 
-            logger.SetLoggingLevel(LogLevels.DEBUG);
+            logger.SetLoggingLevel(LogLevels.Debug);
 
             ServerDetailView_GroupBox_Pop3Server_Header = Resources.Strings.ServerDetailView_GroupBox_Pop3Server_Header;
             ServerDetailView_Buttons_Settings_Content = Resources.Strings.ServerDetailView_Buttons_Settings_Content;
@@ -100,7 +100,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                     if (await Save(Server))
                     {
                         var mailServerStatus = await NamedPipeClient.CheckMailServerStatus();
-                        if (mailServerStatus.Status == ServiceOperationResultStatus.Error)
+                        if (mailServerStatus.Status == ServiceOperationResultStatus.ServiceDown)
                         {
                             // Show dialog error and set applicationwindow to server stopped
                             PopupDialogViewModel errorMessageWindowServiceUnreachable = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
@@ -114,7 +114,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 
                             var dataRestartMailServer = await NamedPipeClient.RestartMailServer();
 
-                            if (dataRestartMailServer.Status == ServiceOperationResultStatus.Error)
+                            if (dataRestartMailServer.Status == ServiceOperationResultStatus.ServiceDown)
                             {
                                 PopupDialogViewModel errorMessageWindowServiceUnreachable = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
                                 errorMessageWindowServiceUnreachable.SetDialog(DialogType.Error, Resources.Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
@@ -131,22 +131,22 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                                 string errorResultIssue = string.Empty;
                                 switch (serverResult)
                                 {
-                                    case ServerResult.ERROR_SETTING_POP3_PORT_IN_USE:
+                                    case ServerResult.POP3PortInUse:
                                         errorResultIssue = Resources.Strings.ServerStatus_Error_Setting_POP3_Port_In_Use;
                                         break;
-                                    case ServerResult.ERROR_SETTING_SMTP_PORT_IN_USE:
+                                    case ServerResult.SMTPPortInUse:
                                         errorResultIssue = Resources.Strings.ServerStatus_Error_Setting_SMTP_Port_In_Use;
                                         break;
-                                    case ServerResult.ERROR_SETTING_HOSTNAME_ADDRESS:
+                                    case ServerResult.WrongAddress:
                                         errorResultIssue = Resources.Strings.ServerStatus_Error_Setting_Hostname_Address;
                                         break;
-                                    case ServerResult.ERROR_PORTS_UNCONFIGURED:
+                                    case ServerResult.NotConfigured:
                                         errorResultIssue = Resources.Strings.ServerStatus_Error_Setting_Ports_Unconfigured;
                                         break;
-                                    case ServerResult.ERROR_SETTING_CERTIFICATE_ERROR:
+                                    case ServerResult.TLSCertificate:
                                         errorResultIssue = Resources.Strings.ServerStatus_Error_Setting_TLS_Certificate;
                                         break;
-                                    case ServerResult.ERROR_SERVICE_ERROR:
+                                    case ServerResult.OtherError:
                                         errorResultIssue = Resources.Strings.ServerStatus_Error_Other;
                                         break;
                                 }
@@ -198,7 +198,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                 serverModel.SMTP_SSL_TLS,
                 serverModel.CertificatePath,
                 serverModel.CertificatePassword));
-            if (SettingsUpdateResponse.Status == ServiceOperationResultStatus.Error)
+            if (SettingsUpdateResponse.Status == ServiceOperationResultStatus.ServiceDown)
             {
                 var errorMessage = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
                 errorMessage.SetDialog(DialogType.Error, Resources.Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
@@ -225,7 +225,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 
             var InitialRunResults = await NamedPipeClient.StartMailServer();
 
-            if (InitialRunResults.Status == ServiceOperationResultStatus.Error)
+            if (InitialRunResults.Status == ServiceOperationResultStatus.ServiceDown)
             {
                 var errorMessageWindowServiceUnreachable = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
                 errorMessageWindowServiceUnreachable.SetDialog(DialogType.Error, Resources.Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
@@ -243,22 +243,22 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 
                 switch (serverResult)
                 {
-                    case ServerResult.ERROR_SETTING_POP3_PORT_IN_USE:
+                    case ServerResult.POP3PortInUse:
                         errorResultIssue = Resources.Strings.ServerStatus_Error_Setting_POP3_Port_In_Use;
                         break;
-                    case ServerResult.ERROR_SETTING_SMTP_PORT_IN_USE:
+                    case ServerResult.SMTPPortInUse:
                         errorResultIssue = Resources.Strings.ServerStatus_Error_Setting_SMTP_Port_In_Use;
                         break;
-                    case ServerResult.ERROR_SETTING_HOSTNAME_ADDRESS:
+                    case ServerResult.WrongAddress:
                         errorResultIssue = Resources.Strings.ServerStatus_Error_Setting_Hostname_Address;
                         break;
-                    case ServerResult.ERROR_PORTS_UNCONFIGURED:
+                    case ServerResult.NotConfigured:
                         errorResultIssue = Resources.Strings.ServerStatus_Error_Setting_Ports_Unconfigured;
                         break;
-                    case ServerResult.ERROR_SETTING_CERTIFICATE_ERROR:
+                    case ServerResult.TLSCertificate:
                         errorResultIssue = Resources.Strings.ServerStatus_Error_Setting_TLS_Certificate;
                         break;
-                    case ServerResult.ERROR_SERVICE_ERROR:
+                    case ServerResult.OtherError:
                         errorResultIssue = Resources.Strings.ServerStatus_Error_Other;
                         break;
                 }
@@ -305,7 +305,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 
             var ServerStopResult = await NamedPipeClient.StopMailServer();
 
-            if (ServerStopResult.Status == ServiceOperationResultStatus.Error)
+            if (ServerStopResult.Status == ServiceOperationResultStatus.ServiceDown)
             {
                 var errorMessageWindowServiceUnreachable = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
                 errorMessageWindowServiceUnreachable.SetDialog(DialogType.Error, Resources.Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
@@ -318,7 +318,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 
             ServiceOperationResponse serverCheckResult = await NamedPipeClient.CheckMailServerStatus();
 
-            if (serverCheckResult.Status == ServiceOperationResultStatus.Error)
+            if (serverCheckResult.Status == ServiceOperationResultStatus.ServiceDown)
             {
                 var errorMessageWindowServiceUnreachable = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
                 errorMessageWindowServiceUnreachable.SetDialog(DialogType.Error, Resources.Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
@@ -354,7 +354,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
             {
                 ServiceOperationResponse ResponseGetSettings = await NamedPipeClient.GetMailServerSettings();
 
-                if (ResponseGetSettings.Status == ServiceOperationResultStatus.Error)
+                if (ResponseGetSettings.Status == ServiceOperationResultStatus.ServiceDown)
                 {
                     // Get Data return data as Error = Windows Service is unreachable
                     logger.LogError("Backend service is down.");
@@ -452,7 +452,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                     // Check if the SMTP & POP3 server is running, set the status as necessary
                     var ServerStatusCheck = await NamedPipeClient.CheckMailServerStatus();
 
-                    if (ServerStatusCheck.Status == ServiceOperationResultStatus.Error)
+                    if (ServerStatusCheck.Status == ServiceOperationResultStatus.ServiceDown)
                     {
                         ServerRunning = false;
                         ServerStatusString = Resources.Strings.ServerStatus_Iddle;
