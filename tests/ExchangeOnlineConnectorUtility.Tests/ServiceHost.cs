@@ -309,10 +309,12 @@ public sealed class ServiceProcess : IDisposable
     /// <summary>Waits until the service has printed text; fails after 30 seconds or when the service has exited.</summary>
     public void WaitForOutput(string text) => WaitUntil(() => Output.Contains(text), $"output \"{text}\"");
 
-    /// <summary>Waits until something listens on 127.0.0.1:port (it cannot be bound any more).</summary>
+    /// <summary>Waits until something listens on 127.0.0.1:port: it cannot be bound any more. (With SO_REUSEADDR the probe,
+    /// which never listens, does not keep the service from binding the port.)</summary>
     public void WaitListening(int port) => WaitUntil(() =>
     {
         using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        probe.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         try
         {
             probe.Bind(new IPEndPoint(IPAddress.Loopback, port));
