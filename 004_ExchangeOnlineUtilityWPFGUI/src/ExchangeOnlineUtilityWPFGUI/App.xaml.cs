@@ -13,7 +13,7 @@ using Strings = ExchangeOnlineUtilityWPFGUI.Resources.Strings;
 namespace ExchangeOnlineUtilityWPFGUI
 {
     /// <summary>
-    /// Lógica de interacción para App.xaml
+    /// The GUI application: its services, settings and culture
     /// </summary>
     public partial class App : Application
     {
