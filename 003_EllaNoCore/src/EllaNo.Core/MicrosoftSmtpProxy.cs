@@ -129,7 +129,7 @@ namespace EllaNo.Core
         {
             if (this.accessToken != null)
             {
-                String encodedusernpassword = Base64Encode($"user={username}\x01auth=Bearer {accessToken}\x01\x01");
+                String encodedusernpassword = Base64Encode($"user={username}\u0001auth=Bearer {accessToken}\u0001\u0001");
                 string response = SendCommand("AUTH XOAUTH2 " + encodedusernpassword, false);
                 if (!response.StartsWith("235") && !response.StartsWith("334"))
                 {
