@@ -7,6 +7,11 @@ namespace LumiSoft.Net.SMTP.Server
     /// </summary>
     public class SMTP_Server : TCP_Server<SMTP_Session>
     {
+        public SMTP_Server()
+        {
+            SessionCreated += (s, e) => e.Session.Server = this;
+        }
+
         public string GreetingText { get; set; } = "";
     }
 }
