@@ -3,7 +3,6 @@
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
@@ -14,26 +13,10 @@ namespace ExchangeOnline;
 /// </summary>
 public static class Pop3StandIn
 {
-    public static async Task RunAsync(TcpListener listener, X509Certificate2 certificate, Mailboxes mailboxes)
+    public static Task RunAsync(TcpListener listener, X509Certificate2 certificate, Mailboxes mailboxes)
     {
         bool sslOnConnect = ((IPEndPoint)listener.LocalEndpoint).Port == 995;
-        while (true)
-        {
-            TcpClient client = await listener.AcceptTcpClientAsync();
-            _ = Task.Run(async () =>
-            {
-                using (client)
-                {
-                    try
-                    {
-                        await new Session(client.GetStream(), certificate, mailboxes).RunAsync(sslOnConnect);
-                    }
-                    catch (Exception error) when (error is IOException or AuthenticationException or ObjectDisposedException)
-                    {
-                    }
-                }
-            });
-        }
+        return Connections.ServeAsync(listener, stream => new Session(stream, certificate, mailboxes).RunAsync(sslOnConnect));
     }
 
     private sealed class Session(Stream stream, X509Certificate2 certificate, Mailboxes mailboxes)

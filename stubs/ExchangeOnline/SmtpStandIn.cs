@@ -4,7 +4,6 @@
 // for every recipient.
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
@@ -15,25 +14,9 @@ namespace ExchangeOnline;
 /// </summary>
 public static class SmtpStandIn
 {
-    public static async Task RunAsync(TcpListener listener, X509Certificate2 certificate, Mailboxes mailboxes)
+    public static Task RunAsync(TcpListener listener, X509Certificate2 certificate, Mailboxes mailboxes)
     {
-        while (true)
-        {
-            TcpClient client = await listener.AcceptTcpClientAsync();
-            _ = Task.Run(async () =>
-            {
-                using (client)
-                {
-                    try
-                    {
-                        await new Session(client.GetStream(), certificate, mailboxes).RunAsync();
-                    }
-                    catch (Exception error) when (error is IOException or AuthenticationException or ObjectDisposedException)
-                    {
-                    }
-                }
-            });
-        }
+        return Connections.ServeAsync(listener, stream => new Session(stream, certificate, mailboxes).RunAsync());
     }
 
     private sealed class Session(Stream stream, X509Certificate2 certificate, Mailboxes mailboxes)
