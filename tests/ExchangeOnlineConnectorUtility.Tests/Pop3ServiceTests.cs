@@ -160,6 +160,42 @@ public class Pop3ServiceTests(ServiceHost host)
         }
     }
 
+    [Fact]
+    public void A_certificate_that_fails_to_load_for_SMTP_leaves_no_server_running()
+    {
+        Server record = ServiceHost.Record(smtpMode: MailServerSecurityMode.STARTTLS);
+        record.CertificatePath = Path.Combine(host.Root, "moved-away.pfx");
+        using ServiceProcess service = host.StartService(record, waitListening: false);
+        service.WaitForOutput("Server did not start since TLS certificate issue occurred.");
+
+        using var client = new TcpClient();
+        Assert.Throws<SocketException>(() => client.Connect(IPAddress.Loopback, record.PopPortNumber!.Value));
+    }
+
+    [Fact]
+    public void A_token_Microsoft_refuses_is_refreshed_before_the_command_is_refused()
+    {
+        FillInbox();
+        string token = Path.Combine(host.MailRoot, ServiceHost.Email, "token");
+        File.WriteAllText(token, "a-newer-token");
+        try
+        {
+            Server record = ServiceHost.Record();
+            using ServiceProcess service = host.StartService(record);
+            using var pop3 = new Pop3Client(record.PopPortNumber!.Value);
+            pop3.Send("USER " + ServiceHost.Login);
+            Assert.StartsWith("+OK", pop3.Send("PASS " + ServiceHost.Pin));
+
+            // Microsoft's sign-in host cannot be reached here, so the refresh gets no token and STAT is refused.
+            Assert.StartsWith("-ERR", pop3.Send("STAT"));
+            service.WaitForOutput("Refreshing access token for user " + ServiceHost.Email);
+        }
+        finally
+        {
+            File.WriteAllText(token, ServiceHost.AccessToken);
+        }
+    }
+
     /// <summary>A printer's side of a POP3 connection, reading with a time limit.</summary>
     private sealed class Pop3Client : IDisposable
     {

@@ -208,6 +208,8 @@ public sealed class ServiceHost : IDisposable
     private Process Start(string workingDirectory, string dll, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = workingDirectory, RedirectStandardOutput = true, RedirectStandardInput = true };
+        // MSAL's calls to Microsoft's sign-in host (a token refresh) go to a proxy on this machine where nothing listens.
+        start.Environment["HTTPS_PROXY"] = "http://127.0.0.1:9";
         start.ArgumentList.Add(dll);
         foreach (string arg in args)
         {

@@ -22,7 +22,7 @@ namespace EllaNo.Core
             len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             var inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            ioStream.ReadExactly(inBuffer, 0, len);
 
             return streamEncoding.GetString(inBuffer);
         }

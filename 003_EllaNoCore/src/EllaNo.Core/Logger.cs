@@ -521,28 +521,29 @@ namespace EllaNo.Core
         // Implementing ILogger
         public void Log<TState>(LogLevels logLevel, TState state, Exception exception, Func<TState, Exception, string> formatter)
         {
+            string message = formatter(state, exception);
             switch (logLevel)
             {
                 case LogLevels.Fatal:
-                    LogFatal(exception.Message);
+                    LogFatal(message);
                     break;
                 case LogLevels.Error:
-                    LogError(exception.Message);
+                    LogError(message);
                     break;
                 case LogLevels.Exceptions:
-                    LogException(exception.Message);
+                    LogException(message);
                     break;
                 case LogLevels.Warning:
-                    LogWarning(exception.Message);
+                    LogWarning(message);
                     break;
                 case LogLevels.Information:
-                    LogInformation(exception.Message);
+                    LogInformation(message);
                     break;
                 case LogLevels.Debug:
-                    LogDebug(exception.Message);
+                    LogDebug(message);
                     break;
                 default:
-                    LogDebug(exception.Message);
+                    LogDebug(message);
                     break;
             }
         }

@@ -186,8 +186,15 @@ namespace EllaNo.Core
                        ?? "Unknown";
                 accessToken = result.AccessToken;
                 var account = result.Account;
-                // MSAL keeps the refresh token in its cache; it is read from the token response's extra parameters when the issuer returns it there.
-                refreshToken = result.AdditionalResponseParameters?.GetValueOrDefault("refresh_token") ?? "";
+                // MSAL keeps the refresh token in its cache only: it is read from the serialized cache, under the signed-in account.
+                using var cache = JsonDocument.Parse(fileCache.GetSerializedTokenData());
+                foreach (var entry in cache.RootElement.GetProperty("RefreshToken").EnumerateObject())
+                {
+                    if (entry.Value.GetProperty("home_account_id").GetString() == account?.HomeAccountId?.Identifier)
+                    {
+                        refreshToken = entry.Value.GetProperty("secret").GetString();
+                    }
+                }
             }
             catch
             {

@@ -1,4 +1,3 @@
-using MailKit;
 using MailKit.Net.Pop3;
 using System.Text;
 using MailKit.Security;
@@ -425,7 +424,7 @@ namespace EllaNo.Core
                     return false;
                 }
             }
-            catch (ServiceNotAuthenticatedException ex)
+            catch (AuthenticationException ex)
             {
                 logger.LogError("Failed to authenticate with POP3 server. (user: " + username + ")");
                 logger.LogException(ex);
@@ -433,9 +432,9 @@ namespace EllaNo.Core
                 // Refresh tokens and attempt to auth.
                 logger.LogInformation("Refreshing access token for user " + username);
                 _accessToken = await MicrosoftAuthorizedUsers.RefreshToken(username);
-                oauth2 = new(username, _accessToken);
                 try
                 {
+                    oauth2 = new(username, _accessToken);
                     _pop3Client.Authenticate(oauth2);
 
                     if (!_pop3Client.IsAuthenticated)

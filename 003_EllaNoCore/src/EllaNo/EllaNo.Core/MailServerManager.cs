@@ -245,6 +245,7 @@ namespace EllaNo.Core
                 {
                     _logger.LogError("Could not start SMTP server! TLS certificate error occurred");
                     _logger.LogException(tlsError);
+                    StopPOP3Server();   //if the SMTP certificate fails close the pop3 server that was already started
                     return ServerResult.TLSCertificate;
                 }
                 catch (Exception error)

@@ -18,6 +18,7 @@ namespace LumiSoft.Net.TCP
     public abstract class TCP_ServerSession : IDisposable
     {
         private static readonly Encoding LineEncoding = Encoding.Latin1;
+        private const int MaxLineLength = 64 * 1024;
 
         private Socket _socket;
         private Stream _stream;
@@ -94,7 +95,8 @@ namespace LumiSoft.Net.TCP
             IsSecureConnection = true;
         }
 
-        /// <summary>Reads one line without its CRLF; null when the client has closed the connection or was idle too long.</summary>
+        /// <summary>Reads one line without its CRLF; null when the client has closed the connection, was idle too long or
+        /// sent more than <see cref="MaxLineLength"/> bytes without a line break.</summary>
         protected async Task<string> ReadLineAsync()
         {
             var line = new MemoryStream();
@@ -127,6 +129,10 @@ namespace LumiSoft.Net.TCP
                 line.Write(_buffer, _bufferOffset, take);
                 _bufferOffset += take;
                 _bufferCount -= take;
+                if (newLine < 0 && line.Length > MaxLineLength)
+                {
+                    return null;
+                }
                 if (newLine >= 0)
                 {
                     byte[] bytes = line.ToArray();
