@@ -372,7 +372,7 @@ public class IntegrationServiceCoordinator
                                 }
                                 List<SolveLor.Entities.Models.User> delUsers = JsonSerializer.Deserialize<List<SolveLor.Entities.Models.User>>(clientReq.Payload);
                                 bool deleteUsersRes = await DeleteUser(delUsers);
-                                var delUserRes = new ServiceOperationResponse(true);
+                                var delUserRes = new ServiceOperationResponse(deleteUsersRes);
                                 var delUserResJson = JsonSerializer.Serialize(delUserRes);
                                 await ss.WriteStringAsync(delUserResJson ?? "");
                                 continue;
@@ -399,7 +399,7 @@ public class IntegrationServiceCoordinator
                                     continue;
                                 }
                                 bool writeRes = WriteTokenCacheStr(clientReq.Payload);
-                                var tokenCacheWriteResponse = new ServiceOperationResponse(true);
+                                var tokenCacheWriteResponse = new ServiceOperationResponse(writeRes);
                                 var tokenCacheWriteResponseJson = JsonSerializer.Serialize(tokenCacheWriteResponse);
                                 await ss.WriteStringAsync(tokenCacheWriteResponseJson ?? "");
                                 continue;
