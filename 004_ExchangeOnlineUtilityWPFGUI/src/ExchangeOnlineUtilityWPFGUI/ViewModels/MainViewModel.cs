@@ -31,6 +31,12 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
             WeakReferenceMessenger.Default.Register<NavigationChangedMessage>(this, (r, m) =>
             {
                 canNavigateNext = m.Value.NextCommand != null && m.Value.NextCommand.CanExecute;
+                if (m.Value.NextCommand == null)
+                {
+                    // No next view: the current one stays.
+                    NavigateNextCommand.NotifyCanExecuteChanged();
+                    return;
+                }
 
                 IEnumerable<object> viewModels = App.Current.ServiceProvider.GetServices(typeof(BaseViewModel));
                 NextViewModel = (BaseViewModel)viewModels.FirstOrDefault(vm => vm.GetType().Equals(m.Value.NextCommand.ViewModel), typeof(UsersListViewModel));
