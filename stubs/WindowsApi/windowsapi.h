@@ -1,5 +1,5 @@
 /* Shared by the C stand-ins in this folder for the Windows calls of the migration program
-   (005_ExchangeOnlineManagementUtilityM): the Windows types they use, and how the machine's one user
+   (src/ExchangeOnlineUtilityMigration): the Windows types they use, and how the machine's one user
    session is shown. Session 1 is the active console session and belongs to the current user; that
    user's token is the handle uid + 1. */
 #include <stdint.h>

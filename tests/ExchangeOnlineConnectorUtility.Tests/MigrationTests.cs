@@ -5,7 +5,7 @@ using LiteDB;
 namespace ExchangeOnlineConnectorUtility.Tests;
 
 /// <summary>
-/// The migration program (J4) started as the installer starts it, from a copy of its build output with
+/// The migration program started as the installer starts it, from a copy of its build output with
 /// LocalDatabase.db beside it. The old token file lives in the LocalAppData the program's environment
 /// gives (XDG_DATA_HOME, in the test folder); the new one in ProgramData (/usr/share), removed afterwards.
 /// </summary>
@@ -28,7 +28,7 @@ public class MigrationTests : IDisposable
         // The build output beside this test's: <root>/tests/<project>/bin/<configuration>/<framework>/
         var output = new DirectoryInfo(AppContext.BaseDirectory);
         string built = Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName,
-            "005_ExchangeOnlineManagementUtilityM", "bin", output.Parent.Name, output.Name);
+            "src", "ExchangeOnlineUtilityMigration", "bin", output.Parent.Name, output.Name);
         foreach (string file in Directory.GetFiles(built))
         {
             File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));

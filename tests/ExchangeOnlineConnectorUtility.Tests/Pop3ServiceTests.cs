@@ -9,7 +9,7 @@ using SolveLor.Entities.Models;
 namespace ExchangeOnlineConnectorUtility.Tests;
 
 /// <summary>
-/// J1 and J2 through the running service: a printer's POP3 session answered from the Exchange Online stand-in's mailbox.
+/// The service started and a printer's POP3 session answered from the Exchange Online stand-in's mailbox.
 /// </summary>
 [Collection("service")]
 public class Pop3ServiceTests(ServiceHost host)

@@ -120,7 +120,7 @@ public sealed class ServiceHost : IDisposable
     public ServiceProcess StartService(Server? record, int? printerPort = null, bool waitListening = true)
     {
         string folder = Path.Combine(Root, $"service{++_services}");
-        string build = Output("006_ExchangeOnlineConnectorUtilitySe");
+        string build = Output(Path.Combine("src", "ExchangeOnlineConnectorUtility.Service"));
         // Without a database that a run of the service by hand may have left beside it.
         foreach (string file in Directory.GetFiles(build, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".db")))
         {

@@ -7,7 +7,7 @@ using SolveLor.Entities.Models;
 namespace ExchangeOnlineConnectorUtility.Tests;
 
 /// <summary>
-/// J3 through the running service: a printer's SMTP session relayed to the Exchange Online stand-in as the mapped account.
+/// A printer's SMTP session relayed to the Exchange Online stand-in as the mapped account.
 /// </summary>
 [Collection("service")]
 public class SmtpServiceTests(ServiceHost host)
