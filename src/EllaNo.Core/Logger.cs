@@ -16,7 +16,7 @@ namespace EllaNo.Core
 
         private static bool _debugging = true;
 
-        private static string _tempPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ExchangeConnectorUtility";
+        private static string _dataFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ExchangeConnectorUtility";
 
         public LogLevels LogLevel { get; set; }
 
@@ -40,7 +40,7 @@ namespace EllaNo.Core
         {
             get
             {
-                string logPath = Path.Combine(_tempPath, _logDefaultFolder, _logFileName);
+                string logPath = Path.Combine(_dataFolderPath, _logDefaultFolder, _logFileName);
 
                 string logDirectory = Path.GetDirectoryName(logPath);
 
@@ -64,51 +64,51 @@ namespace EllaNo.Core
         public void SetLogFileName(LogAppComponent component, LogAppArea appArea)
         {
             // Component
-            string cpt = string.Empty;
+            string componentName = string.Empty;
             switch (component)
             {
                 case LogAppComponent.UI:
-                    cpt = "UI";
+                    componentName = "UI";
                     break;
                 case LogAppComponent.Both:
-                    cpt = "All";
+                    componentName = "All";
                     break;
                 default: //LogAppComponent.Service:
-                    cpt = "Service";
+                    componentName = "Service";
                     break;
             }
 
             // App Area
-            string appa = string.Empty;
+            string areaName = string.Empty;
             switch (appArea)
             {
                 case LogAppArea.Auth:
-                    appa = "Auth";
+                    areaName = "Auth";
                     break;
                 case LogAppArea.MailConfig:
-                    appa = "MailConfig";
+                    areaName = "MailConfig";
                     break;
                 case LogAppArea.MailServer:
-                    appa = "MailServer";
+                    areaName = "MailServer";
                     break;
                 case LogAppArea.PrinterComm:
-                    appa = "PrinterComm";
+                    areaName = "PrinterComm";
                     break;
                 case LogAppArea.BackendComm:
-                    appa = "BackendComm";
+                    areaName = "BackendComm";
                     break;
                 case LogAppArea.Users:
-                    appa = "Users";
+                    areaName = "Users";
                     break;
                 case LogAppArea.Testing:
-                    appa = "Testing";
+                    areaName = "Testing";
                     break;
                 default:
-                    appa = "all";
+                    areaName = "all";
                     break;
             }
 
-            _logFileName = cpt + "-" + appa + ".log";
+            _logFileName = componentName + "-" + areaName + ".log";
         }
 
         public void SetLoggingLevel(LogLevels newLevel)
@@ -120,7 +120,7 @@ namespace EllaNo.Core
         {
             lock (_loggerLock)
             {
-                if ((int)LogLevel < (int)LogLevels.Fatal)
+                if (LogLevel < LogLevels.Fatal)
                 {
                     return;
                 }
@@ -157,7 +157,7 @@ namespace EllaNo.Core
         {
             lock (_loggerLock)
             {
-                if ((int)LogLevel < (int)LogLevels.Exceptions)
+                if (LogLevel < LogLevels.Exceptions)
                 {
                     return;
                 }
@@ -195,7 +195,7 @@ namespace EllaNo.Core
         {
             lock (_loggerLock)
             {
-                if ((int)LogLevel < (int)LogLevels.Exceptions)
+                if (LogLevel < LogLevels.Exceptions)
                 {
                     return;
                 }
@@ -234,7 +234,7 @@ namespace EllaNo.Core
         {
             lock (_loggerLock)
             {
-                if ((int)LogLevel < (int)LogLevels.Debug)
+                if (LogLevel < LogLevels.Debug)
                 {
                     return;
                 }
@@ -272,7 +272,7 @@ namespace EllaNo.Core
         {
             lock (_loggerLock)
             {
-                if ((int)LogLevel < (int)LogLevels.Debug)
+                if (LogLevel < LogLevels.Debug)
                 {
                     return;
                 }
@@ -312,7 +312,7 @@ namespace EllaNo.Core
         {
             lock (_loggerLock)
             {
-                if ((int)LogLevel < (int)LogLevels.Information)
+                if (LogLevel < LogLevels.Information)
                 {
                     return;
                 }
@@ -349,7 +349,7 @@ namespace EllaNo.Core
         {
             lock (_loggerLock)
             {
-                if ((int)LogLevel < (int)LogLevels.Warning)
+                if (LogLevel < LogLevels.Warning)
                 {
                     return;
                 }
@@ -387,7 +387,7 @@ namespace EllaNo.Core
         {
             lock (_loggerLock)
             {
-                if ((int)LogLevel < (int)LogLevels.Error)
+                if (LogLevel < LogLevels.Error)
                 {
                     return;
                 }

@@ -56,8 +56,6 @@ namespace EllaNo.Core
         /// </summary>
         static private string CreatePINPassword()
         {
-            String pinPassword = String.Empty;
-
             // Create a pinPassword of length 16.
             const String chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
             Char[] stringChars = new Char[PIN_PASSWORD_LENGTH];
@@ -67,8 +65,7 @@ namespace EllaNo.Core
                 stringChars[i] = chars[RandomNumberGenerator.GetInt32(chars.Length)];
             }
 
-            pinPassword = new String(stringChars);
-            return pinPassword;
+            return new String(stringChars);
         }
     }
 }

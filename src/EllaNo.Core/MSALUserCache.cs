@@ -11,7 +11,7 @@ namespace EllaNo.Core
     {
         private static string APP_CLIENT_ID = "28556463-b815-4370-a0c1-110220142e83";
         private static readonly string[] AZURE_APP_SCOPE = { "https://outlook.office.com/SMTP.Send", "https://outlook.office.com/POP.AccessAsUser.All", "offline_access"};
-        private static string CACHE_FILE_PATH = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + $"\\ExchangeConnectorUtility\\tokens\\msalcache.dat";
+        private static string CACHE_FILE_PATH = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ExchangeConnectorUtility\\tokens\\msalcache.dat";
 
         private static IPublicClientApplication _app = null;
         public static IPublicClientApplication App { get { return _app; } }
@@ -50,9 +50,7 @@ namespace EllaNo.Core
         }
         public static async Task<(bool result, string accessToken, string refreshToken, string user)> AddUserToCache()
         {
-            (bool result, string accessToken, string refreshToken, string user) = await MicrosoftInteractiveOauth2Login(); //user is the users email
-
-            return (result, accessToken, refreshToken, user);
+            return await MicrosoftInteractiveOauth2Login(); //user is the users email
         }
 
         public static async Task<bool> DeleteUser(string user)

@@ -52,9 +52,9 @@ namespace EllaNo.Core
             {
                 _initialized = true;
 
-                _pop3Server.SessionCreated += new EventHandler<TCP_ServerSessionEventArgs<POP3_Session>>(Pop3Server_SessionCreated);
+                _pop3Server.SessionCreated += Pop3Server_SessionCreated;
 
-                _smtpServer.SessionCreated += new EventHandler<TCP_ServerSessionEventArgs<SMTP_Session>>(SmtpServer_SessionCreated);
+                _smtpServer.SessionCreated += SmtpServer_SessionCreated;
             }
         }
 
@@ -148,18 +148,17 @@ namespace EllaNo.Core
                         }
                     }
 
-                    var finalBinding = bindings.ToArray();    
-                    _pop3Server.Bindings = finalBinding;
+                    _pop3Server.Bindings = bindings.ToArray();
               
                     _pop3Server.Start();
                     var status = _pop3Server.GetStartStatus();
-                    if (status != MOCK_TCP_Server_Status.OK)
+                    if (status != TCP_Server_Status.OK)
                     {
                         _logger.LogError($"Error starting POP3 server. Status: {status}");
                         switch (status)
                         {
-                            case MOCK_TCP_Server_Status.ERROR_HOSTNAME: return ServerResult.WrongAddress;
-                            case MOCK_TCP_Server_Status.ERROR_PORT: return ServerResult.POP3PortInUse;
+                            case TCP_Server_Status.ERROR_HOSTNAME: return ServerResult.WrongAddress;
+                            case TCP_Server_Status.ERROR_PORT: return ServerResult.POP3PortInUse;
                             default: return ServerResult.OtherError;
                         }
                     }
@@ -224,19 +223,18 @@ namespace EllaNo.Core
                         }
                     }
 
-                    var finalBinding = bindings.ToArray();
-                    _smtpServer.Bindings = finalBinding;
+                    _smtpServer.Bindings = bindings.ToArray();
                     _smtpServer.Start();
 
                     var smtpStatus = _smtpServer.GetStartStatus();
-                    if (smtpStatus != MOCK_TCP_Server_Status.OK)
+                    if (smtpStatus != TCP_Server_Status.OK)
                     {
                         _logger.LogError($"Error starting SMTP server. SMTP server status: {smtpStatus}");
                         StopPOP3Server();   //if we are here we need to close the pop3 server that was already started 
                         switch (smtpStatus)
                         {
-                            case MOCK_TCP_Server_Status.ERROR_HOSTNAME: return ServerResult.WrongAddress;
-                            case MOCK_TCP_Server_Status.ERROR_PORT: return ServerResult.SMTPPortInUse;
+                            case TCP_Server_Status.ERROR_HOSTNAME: return ServerResult.WrongAddress;
+                            case TCP_Server_Status.ERROR_PORT: return ServerResult.SMTPPortInUse;
                             default: return ServerResult.OtherError;
                         }
                     }
@@ -275,14 +273,14 @@ namespace EllaNo.Core
         #region POP3 Stuff
         private static void Pop3Server_SessionCreated(object? sender,TCP_ServerSessionEventArgs<POP3_Session> e)
         {
-            e.Session.Started += new EventHandler<POP3_e_Started>(Pop3Server_Session_Started);
-            e.Session.Authenticate += new EventHandler<POP3_e_Authenticate>(Pop3Server_Session_Authenticate);
-            e.Session.MapLoginUsernameToEmailAddress += new EventHandler<POP3_e_MapLoginUserToMicrosoftEmail>(Pop3Server_Session_MapLoginUserToMicrosoftEmailAddress);
+            e.Session.Started += Pop3Server_Session_Started;
+            e.Session.Authenticate += Pop3Server_Session_Authenticate;
+            e.Session.MapLoginUsernameToEmailAddress += Pop3Server_Session_MapLoginUserToMicrosoftEmailAddress;
         }
 
         private static void Pop3Server_Session_Started(object? sender, POP3_e_Started e)
         {
-            if(!CheckValidMfg(PrinterClientValidator.GetMFG(((POP3_Session)sender!).RemoteEndPoint.Address).Item2))
+            if(!CheckValidMfg(PrinterClientValidator.GetMFG(((POP3_Session)sender!).RemoteEndPoint.Address).mfg))
             {              
                 e.Response = "-ERR Session rejected";
                 _logger.LogError("Received POP3 request from unauthorized client application");
@@ -296,7 +294,7 @@ namespace EllaNo.Core
 
         private static void Pop3Server_Session_MapLoginUserToMicrosoftEmailAddress(object? sender, POP3_e_MapLoginUserToMicrosoftEmail e)
         {
-            e.Email = MapinLoginUserToEmailAddress(e.LoginUsername);
+            e.Email = MapLoginUserToEmailAddress(e.LoginUsername);
         }
 
         #endregion
@@ -345,10 +343,9 @@ namespace EllaNo.Core
         private static void SmtpServer_Session_Started(object? sender, SMTP_e_Started e)
         {
             //look up what type of client is connected to the TCP port, if return is unknown then client is 3rd party non printer
-            if (!CheckValidMfg(PrinterClientValidator.GetMFG(((SMTP_Session)sender!).RemoteEndPoint.Address).Item2))
+            if (!CheckValidMfg(PrinterClientValidator.GetMFG(((SMTP_Session)sender!).RemoteEndPoint.Address).mfg))
             {
-                SMTP_Reply reply = new SMTP_Reply(550, "Access denied: Unauthorized client application.");
-                e.Reply = reply;
+                e.Reply = new SMTP_Reply(550, "Access denied: Unauthorized client application.");
                 _logger.LogError("Received SMTP request from unauthorized client application");
             }
         }
@@ -405,10 +402,10 @@ namespace EllaNo.Core
 
         private static void SmtpServer_Session_MapLoginUserToMicrosoftEmailAddress(object? sender, SMTP_e_MapLoginUserToMicrosoftEmail e)
         {
-         e.Email  = MapinLoginUserToEmailAddress(e.LoginUsername);    
+         e.Email  = MapLoginUserToEmailAddress(e.LoginUsername);    
         }
 
-        private static string MapinLoginUserToEmailAddress(string loginUsername)
+        private static string MapLoginUserToEmailAddress(string loginUsername)
         {
             if(MapLoginToEmailAddressHandler!= null)
             {

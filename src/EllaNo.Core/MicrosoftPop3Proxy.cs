@@ -33,13 +33,13 @@ namespace EllaNo.Core
         /// </returns>
         public async Task<(bool, int, long)> STAT(string username)
         {
-            bool b = false;
+            bool success = false;
             int count = 0;
             long totalSize = 0;
 
             // Connect and authenticate to M$ E5
-            b = await ConnectExchange(username);
-            if (b)
+            success = await ConnectExchange(username);
+            if (success)
             {
                 try
                 {
@@ -49,17 +49,17 @@ namespace EllaNo.Core
                 catch (Exception e)
                 {
                     logger.LogException(e);
-                    b = false;
+                    success = false;
                 }
             }
             else
             {
                 logger.LogError("Failed to connect to Microsoft's mail server for STAT command. (user: " + username + ")");
-                // b is already false
+                // success is already false
             }
 
-            logger.LogInformation($"[{b}] Retrieved {count} messages. Total {totalSize} bytes. (user: {username})");
-            return (b, count, totalSize);
+            logger.LogInformation($"[{success}] Retrieved {count} messages. Total {totalSize} bytes. (user: {username})");
+            return (success, count, totalSize);
         }
 
         /// <summary>
@@ -68,12 +68,12 @@ namespace EllaNo.Core
         /// <returns></returns>
         public async Task<(bool, int, long, Dictionary<int, long>)> LIST(string username)
         {
-            bool b = false;
+            bool success = false;
             int count = 0;
             long totalSize = 0;
             Dictionary<int, long> messages = new Dictionary<int, long>();
-            b = await ConnectExchange(username);
-            if (b)
+            success = await ConnectExchange(username);
+            if (success)
             {
                 try
                 {
@@ -88,24 +88,24 @@ namespace EllaNo.Core
                 catch (Exception e)
                 {
                     logger.LogException(e);
-                    b = false;
+                    success = false;
                 }
             }
             else
             {
                 logger.LogError("Failed to connect to Microsoft's mail server for LIST command. (user: " + username + ")");
-                // b is already false
+                // success is already false
             }
 
-            return (b, count, totalSize, messages);
+            return (success, count, totalSize, messages);
         }
 
         public async Task<(bool, long)> LISTSingleMail(int messageId, string username)
         {
-            bool b = false;
+            bool success = false;
             long size = 0;
-            b = await ConnectExchange(username);
-            if (b)
+            success = await ConnectExchange(username);
+            if (success)
             {
                 try
                 {
@@ -115,34 +115,34 @@ namespace EllaNo.Core
                 {
                     logger.LogError($"Failed to get LIST data for message {messageId}. (user: {username})");
                     logger.LogException(e);
-                    b = false;
+                    success = false;
                 }
             }
             else
             {
                 logger.LogError($"Failed to connect to Microsoft's mail server for LIST command for message {messageId}. (user: {username})");
-                // b is already false
+                // success is already false
             }
 
-            logger.LogInformation($"[{b}] Retrieved {size} bytes for message {messageId}. (user: {username})");
-            return (b, size);
+            logger.LogInformation($"[{success}] Retrieved {size} bytes for message {messageId}. (user: {username})");
+            return (success, size);
         }
 
         public async Task<(bool, int, int, Dictionary<int, string>)> UIDL(string username)
         {
-            bool b = false;
+            bool success = false;
             int count = 0;
-            int size = 0;
+            int totalSize = 0;
             Dictionary<int, string> uids = new Dictionary<int, string>();
 
-            b = await ConnectExchange(username);
-            if (b)
+            success = await ConnectExchange(username);
+            if (success)
             {
                 try
                 {
                     var messageUids = _pop3Client.GetMessageUids();
                     count = _pop3Client.GetMessageCount();
-                    size = _pop3Client.GetMessageSizes().Sum();
+                    totalSize = _pop3Client.GetMessageSizes().Sum();
                     for (int i = 0; i < messageUids.Count; i++)
                     {
                         string uid = messageUids[i];
@@ -153,25 +153,25 @@ namespace EllaNo.Core
                 {
                     logger.LogError("Failed to get UIDL data. (user: " + username + ")");
                     logger.LogException(e);
-                    b = false;
+                    success = false;
                 }
             }
             else
             {
                 logger.LogError("Failed to connect to Microsoft's mail server for UIDL. (user: " + username + ")");
-                // b is already false
+                // success is already false
             }
 
-            logger.LogInformation($"[{b}] Retrieved UIDLs for {count} messages. (user: {username})");
-            return (b, count, size, uids);
+            logger.LogInformation($"[{success}] Retrieved UIDLs for {count} messages. (user: {username})");
+            return (success, count, totalSize, uids);
         }
 
         public async Task<(bool, string)> UIDLSingleMail(int messageId, string username)
         {
-            bool b = false;
+            bool success = false;
             string uid = null;
-            b = await ConnectExchange(username);
-            if (b)
+            success = await ConnectExchange(username);
+            if (success)
             {
                 try
                 {
@@ -181,17 +181,17 @@ namespace EllaNo.Core
                 {
                     logger.LogError($"Failed to get UIDL for mesage {messageId}. (user: {username})");
                     logger.LogException(e);
-                    b = false;
+                    success = false;
                 }
             }
             else
             {
                 logger.LogError($"Failed to connect to Microsoft's mail server for UIDL command for message {messageId}. (user: {username})");
-                // b is already false
+                // success is already false
             }
 
-            logger.LogInformation($"[{b}] Retrieved UIDL {uid} for message {messageId}. (user: {username})");
-            return (b, uid);
+            logger.LogInformation($"[{success}] Retrieved UIDL {uid} for message {messageId}. (user: {username})");
+            return (success, uid);
         }
 
         /// <summary>
@@ -204,13 +204,13 @@ namespace EllaNo.Core
         /// </returns>
         public async Task<(bool, Stream, long)> RETR(int messageId, string userName)
         {
-            bool b = false;
+            bool success = false;
             Stream stream = null;
             long size = 0;
 
             // Connect and authenticate to M$ E5
-            b = await ConnectExchange(userName);
-            if (b)
+            success = await ConnectExchange(userName);
+            if (success)
             {
                 try
                 {
@@ -222,16 +222,16 @@ namespace EllaNo.Core
                 {
                     logger.LogError($"Failed to get RETR data for message {messageId}. (user: {userName})");
                     logger.LogException(e);
-                    b = false;
+                    success = false;
                 }
             }
             else
             {
                 logger.LogError("Failed to connect to Microsoft's mail server for RETR command. (user: " + userName + ")");
-                // b is already false
+                // success is already false
             }
-            logger.LogInformation($"[{b}] Retrieved {size} bytes of stream data for messgae {messageId}. (user: {userName}");
-            return (b, stream, size);
+            logger.LogInformation($"[{success}] Retrieved {size} bytes of stream data for messgae {messageId}. (user: {userName}");
+            return (success, stream, size);
         }
 
         /// <summary>
@@ -244,11 +244,11 @@ namespace EllaNo.Core
         /// </returns>
         public async Task<bool> DELE(int messageId, string userName)
         {
-            bool b = true;
+            bool success = true;
 
             // Connect and authenticate to M$ E5
-            b = await ConnectExchange(userName);
-            if (b)
+            success = await ConnectExchange(userName);
+            if (success)
             {
                 try
                 {
@@ -258,27 +258,27 @@ namespace EllaNo.Core
                 {
                     logger.LogError($"Failed to send DELETE for message {messageId}. (user: {userName})");
                     logger.LogException(e);
-                    b = false;
+                    success = false;
                 }
             }
             else
             {
                 logger.LogError("Failed to connect to Microsoft's mail server for DELE command. (user: " + userName + ")");
-                // b is already false
+                // success is already false
             }
-            logger.LogInformation($"[{b}] Deleted message {messageId} from mailbox successfully. (user: {userName})");
-            return b;
+            logger.LogInformation($"[{success}] Deleted message {messageId} from mailbox successfully. (user: {userName})");
+            return success;
         }
 
         public async Task<(bool, Stream)> TOP(int messageId, string userName)
         {
-            bool b = false;
+            bool success = false;
             string headerContents = "";
             var stream = new MemoryStream();
             var writer = new StreamWriter(stream, Encoding.UTF8);
 
-            b = await ConnectExchange(userName);
-            if (b)
+            success = await ConnectExchange(userName);
+            if (success)
             {
                 try
                 {
@@ -296,7 +296,7 @@ namespace EllaNo.Core
                 catch (Exception e)
                 {
                     logger.LogException(e);
-                    b = false;
+                    success = false;
                 }
             }
             else
@@ -304,7 +304,7 @@ namespace EllaNo.Core
                 logger.LogError("Failed to connect to Microsoft's mail server for TOP command.  (user: " + userName + ")");
             }
 
-            return (b, stream);
+            return (success, stream);
         }
 
         /// <summary>
@@ -362,21 +362,21 @@ namespace EllaNo.Core
             }
 
             // Connect
-            string server_ip = MicrosoftMailServers.Pop3Host ?? "outlook.office365.com";
-            if ((server_ip.Length != 0) || (server_ip != null))
+            string serverHost = MicrosoftMailServers.Pop3Host ?? "outlook.office365.com";
+            if ((serverHost.Length != 0) || (serverHost != null))
             {
                 try
                 {
-                    _pop3Client.Connect(server_ip, MicrosoftMailServers.Pop3Port ?? DEFAULT_POP3_PORT, SecureSocketOptions.Auto); ;
+                    _pop3Client.Connect(serverHost, MicrosoftMailServers.Pop3Port ?? DEFAULT_POP3_PORT, SecureSocketOptions.Auto);
                     if (!_pop3Client.IsConnected)
                     {
-                        logger.LogError("Could not connect to " + server_ip + $". (user: {username})");
+                        logger.LogError("Could not connect to " + serverHost + $". (user: {username})");
                         return false;
                     }
                 }
                 catch (Exception e)
                 {
-                    logger.LogError("Error occurred while connecting to " + server_ip + $". (user: {username})");
+                    logger.LogError("Error occurred while connecting to " + serverHost + $". (user: {username})");
                     logger.LogException(e);
                     return false;
                 }
@@ -443,10 +443,10 @@ namespace EllaNo.Core
                         return false;
                     }
                 }
-                catch(Exception exx)
+                catch(Exception refreshException)
                 {
                     logger.LogError("Failed to authenticate with POP3 server after refreshing access token. (user: " + username + ")");
-                    logger.LogException(exx);
+                    logger.LogException(refreshException);
                     return false;
                 }
             }

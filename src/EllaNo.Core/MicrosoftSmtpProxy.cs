@@ -25,8 +25,8 @@ namespace EllaNo.Core
         private string username = ""; // The username currently using the brokered SMTP. Needed for SMTP authentication happening within MicrosoftSMTPProxy instead of in BrokeredSMTPServerConnectIO.
         private string accessToken = ""; // Needed for SMTP authentication happening within MicrosoftSMTPProxy instead of in BrokeredSMTPServerConnectIO.
 
-        private byte[] buffer2 = new byte[BufferSize];
-        private int buffer2Index = 0;
+        private byte[] sendBuffer = new byte[BufferSize];
+        private int sendBufferIndex = 0;
 
         private bool dataRelayError = false; // default = false
         private Exception dataRelayException = null;
@@ -171,23 +171,23 @@ namespace EllaNo.Core
             {
                 String destinationMailbox = destination.Value.Mailbox;
 
-                string rcptCommand3 = "RCPT TO:<" + destinationMailbox + ">";
-                string rcptCommandResponse3 = SendCommand(rcptCommand3);
-                if (!rcptCommandResponse3.StartsWith("250") && !rcptCommandResponse3.StartsWith("251"))
+                string rcptCommand = "RCPT TO:<" + destinationMailbox + ">";
+                string rcptCommandResponse = SendCommand(rcptCommand);
+                if (!rcptCommandResponse.StartsWith("250") && !rcptCommandResponse.StartsWith("251"))
                 {
                     logger.LogError("Did not receive OK RCPT TO response");
-                    logger.LogError("S: [" + rcptCommandResponse3 + "]");
+                    logger.LogError("S: [" + rcptCommandResponse + "]");
                     return false;
                 }
             }
 
             // send DATA
             string dataCommand = "DATA";
-            string dataCommand2 = SendCommand(dataCommand);
-            if (!dataCommand2.StartsWith("354") && !dataCommand2.StartsWith("250"))
+            string dataCommandResponse = SendCommand(dataCommand);
+            if (!dataCommandResponse.StartsWith("354") && !dataCommandResponse.StartsWith("250"))
             {
                 logger.LogError("Did not receive OK DATA response");
-                logger.LogError("S: [" + dataCommand2 + "]");
+                logger.LogError("S: [" + dataCommandResponse + "]");
                 return false;
             }
 
@@ -334,10 +334,10 @@ namespace EllaNo.Core
 
         public void SendBufferedData(byte[] buffer, int count)
         {
-            int totalBytesRead = count;
+            int remainingBytes = count;
             int currentIndex = 0;
 
-            while (totalBytesRead > 0)
+            while (remainingBytes > 0)
             {
                 if (dataRelayError)
                 {
@@ -345,19 +345,19 @@ namespace EllaNo.Core
                     break;
                 }
 
-                int remainingBufferSpace = BufferSize - buffer2Index;
-                int transferableBytes = Math.Min(totalBytesRead, remainingBufferSpace);
+                int remainingBufferSpace = BufferSize - sendBufferIndex;
+                int transferableBytes = Math.Min(remainingBytes, remainingBufferSpace);
 
                 try
                 {
-                    Array.Copy(buffer, currentIndex, buffer2, buffer2Index, transferableBytes);
-                    buffer2Index += transferableBytes;
+                    Array.Copy(buffer, currentIndex, sendBuffer, sendBufferIndex, transferableBytes);
+                    sendBufferIndex += transferableBytes;
                     currentIndex += transferableBytes;
-                    totalBytesRead -= transferableBytes;
+                    remainingBytes -= transferableBytes;
 
-                    if (buffer2Index >= BufferSize)
+                    if (sendBufferIndex >= BufferSize)
                     {
-                        FlushBuffer2();
+                        FlushSendBuffer();
                     }
                 }
                 catch (Exception ex)
@@ -375,7 +375,7 @@ namespace EllaNo.Core
 
             // flush remaining data to Microsoft SMTP server
             if (!dataRelayError) 
-                FlushBuffer2();
+                FlushSendBuffer();
             
             // indicate end of message.
             try
@@ -432,19 +432,19 @@ namespace EllaNo.Core
         }
 
         // returns true if success, false if failed
-        private bool FlushBuffer2()
+        private bool FlushSendBuffer()
         {
             try
             {
-                if (buffer2Index > 0)
+                if (sendBufferIndex > 0)
                 {
                     // Writing to the network stream executes a memcpy operation 
                     // to network sockets (non-blocking) and then to network hardware (blocking)
                     if (useSsl)
-                        sslStream.Write(buffer2, 0, buffer2Index);
+                        sslStream.Write(sendBuffer, 0, sendBufferIndex);
                     else
-                        networkStream.Write(buffer2, 0, buffer2Index);
-                    buffer2Index = 0;
+                        networkStream.Write(sendBuffer, 0, sendBufferIndex);
+                    sendBufferIndex = 0;
                 }
             }
             catch (Exception ex)
@@ -471,7 +471,6 @@ namespace EllaNo.Core
 
         public static string Base64Encode(string plainText)
         {
-            String returnVal = String.Empty;
             try
             {
                 return Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
@@ -479,7 +478,7 @@ namespace EllaNo.Core
             catch (Exception)
             {
             }
-            return returnVal;
+            return String.Empty;
         }
 
         private static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)

@@ -62,12 +62,12 @@ namespace EllaNo.Core
             logger.SetLoggingLevel(Enums.LogLevels.Debug);
             string deviceMFG = string.Empty;
 
-            var hangDlr = new HttpClientHandler();
-            hangDlr.ServerCertificateCustomValidationCallback = ((message, cert, chain, sslPolicyErrors) =>
+            var handler = new HttpClientHandler();
+            handler.ServerCertificateCustomValidationCallback = ((message, cert, chain, sslPolicyErrors) =>
             {
                 return true; // all is well so user mfg will continue... else error
             });
-            using (var handler = hangDlr)
+            using (handler)
             {
                 using (var httpClient = new HttpClient(handler))
                 {
@@ -111,7 +111,7 @@ namespace EllaNo.Core
                         var node = xmlDoc.SelectSingleNode("//kmdevinfo:manufacturing", nsmgr);
                         if (node != null)
                         {
-                            deviceMFG = node?.InnerText;
+                            deviceMFG = node.InnerText;
                         }
                         else
                         {

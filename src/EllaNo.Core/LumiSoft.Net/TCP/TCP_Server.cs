@@ -8,7 +8,7 @@ namespace LumiSoft.Net.TCP
     /// <summary>
     /// The outcome of the last <see cref="TCP_Server{T}.Start"/>.
     /// </summary>
-    public enum MOCK_TCP_Server_Status
+    public enum TCP_Server_Status
     {
         OK,
         /// <summary>An address of the bindings cannot be bound on this machine.</summary>
@@ -41,7 +41,7 @@ namespace LumiSoft.Net.TCP
         private readonly object _lock = new object();
         private readonly List<Socket> _listeners = new List<Socket>();
         private readonly List<T> _sessions = new List<T>();
-        private MOCK_TCP_Server_Status _startStatus = MOCK_TCP_Server_Status.OK;
+        private TCP_Server_Status _startStatus = TCP_Server_Status.OK;
 
         public event EventHandler<TCP_ServerSessionEventArgs<T>> SessionCreated;
 
@@ -67,7 +67,7 @@ namespace LumiSoft.Net.TCP
             }
         }
 
-        public MOCK_TCP_Server_Status GetStartStatus()
+        public TCP_Server_Status GetStartStatus()
         {
             return _startStatus;
         }
@@ -79,7 +79,7 @@ namespace LumiSoft.Net.TCP
                 return;
             }
 
-            _startStatus = MOCK_TCP_Server_Status.OK;
+            _startStatus = TCP_Server_Status.OK;
             foreach (IPBindInfo binding in Bindings)
             {
                 var listener = new Socket(binding.IP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
@@ -94,9 +94,9 @@ namespace LumiSoft.Net.TCP
                     CloseListeners();
                     _startStatus = error.SocketErrorCode switch
                     {
-                        SocketError.AddressAlreadyInUse => MOCK_TCP_Server_Status.ERROR_PORT,
-                        SocketError.AddressNotAvailable => MOCK_TCP_Server_Status.ERROR_HOSTNAME,
-                        _ => MOCK_TCP_Server_Status.ERROR_OTHER,
+                        SocketError.AddressAlreadyInUse => TCP_Server_Status.ERROR_PORT,
+                        SocketError.AddressNotAvailable => TCP_Server_Status.ERROR_HOSTNAME,
+                        _ => TCP_Server_Status.ERROR_OTHER,
                     };
                     return;
                 }

@@ -198,7 +198,7 @@ namespace LumiSoft.Net.POP3.Server
             }
         }
 
-        private async Task WriteMultiLineAsync<T>(bool ok, string first, System.Collections.Generic.Dictionary<int, T> items, Func<T, string> text)
+        private async Task WriteMultiLineAsync<T>(bool ok, string first, Dictionary<int, T> items, Func<T, string> text)
         {
             if (!ok)
             {
