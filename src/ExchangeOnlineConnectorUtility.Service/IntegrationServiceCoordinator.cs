@@ -21,14 +21,14 @@ public class IntegrationServiceCoordinator
     /// </summary>
     private readonly IMailServerManager? mailServer;
 
-    private readonly IEntityService<SolveLor.Entities.Models.User>? userService;
+    private readonly IEntityService<User>? userService;
 
     /// <summary>
     /// Communication to Microsoft Servers
     /// </summary>
     private readonly IMSALUserManager? mailUsers;
 
-    private readonly IEntityService<SolveLor.Entities.Models.Server>? serverService;
+    private readonly IEntityService<Server>? serverService;
 
     private const string SERVICE_BANNER = "+EXCHANGE ONLINE CONNECTOR SERVICE";
     private const string PipeName = "JalrovikExchangeOnlineConnectorAppPipe";
@@ -38,9 +38,9 @@ public class IntegrationServiceCoordinator
         try
         {
             mailServer = Program.ServiceProvider?.GetService(typeof(IMailServerManager)) as IMailServerManager;
-            userService = Program.ServiceProvider?.GetService(typeof(IEntityService<SolveLor.Entities.Models.User>)) as IEntityService<SolveLor.Entities.Models.User>;
+            userService = Program.ServiceProvider?.GetService(typeof(IEntityService<User>)) as IEntityService<User>;
             mailUsers = Program.ServiceProvider?.GetService(typeof(IMSALUserManager)) as IMSALUserManager;
-            serverService = Program.ServiceProvider?.GetService(typeof(IEntityService<SolveLor.Entities.Models.Server>)) as IEntityService<SolveLor.Entities.Models.Server>;
+            serverService = Program.ServiceProvider?.GetService(typeof(IEntityService<Server>)) as IEntityService<Server>;
             if (mailUsers == null)
             {
                 Program.Logger?.LogFatal("mailUsers is null!");
@@ -95,7 +95,7 @@ public class IntegrationServiceCoordinator
                 server.SMTP_SSL_TLS = MailServerSecurityMode.SSLonConnect;
                 server.CertificatePath = null;
                 server.CertificatePassword = null;
-                var entitySvc = Program.ServiceProvider?.GetService(typeof(IEntityService<SolveLor.Entities.Models.Server>)) as IEntityService<SolveLor.Entities.Models.Server>;
+                var entitySvc = Program.ServiceProvider?.GetService(typeof(IEntityService<Server>)) as IEntityService<Server>;
                 bool result = entitySvc.Upsert(server);
                 if (!result)
                 {
@@ -108,9 +108,7 @@ public class IntegrationServiceCoordinator
             }
 
             // Start the service
-            {
-                StartServer();
-            }
+            StartServer();
 
             while (!stoppingToken.IsCancellationRequested)
             {
@@ -189,10 +187,10 @@ public class IntegrationServiceCoordinator
                                 }
                                 else
                                 {
-                                    var resultJson = new ServiceOperationResponse(false);
-                                    var resultJsonSerialized = JsonSerializer.Serialize(result);
-                                    resultJson.Data = resultJsonSerialized;
-                                    var startServerResponseJson = JsonSerializer.Serialize(resultJson);
+                                    var startErrorResponse = new ServiceOperationResponse(false);
+                                    var startResultJson = JsonSerializer.Serialize(result);
+                                    startErrorResponse.Data = startResultJson;
+                                    var startServerResponseJson = JsonSerializer.Serialize(startErrorResponse);
                                     await ss.WriteStringAsync(startServerResponseJson);
                                 }
                                 continue;
@@ -230,13 +228,13 @@ public class IntegrationServiceCoordinator
                                 await ss.WriteStringAsync(statusResponseJson);
                                 continue;
                             case "mailserver-settings-get":
-                                (bool success, MailServerSettings? rtSettings) = GetServerSettings();
+                                (bool success, MailServerSettings? mailServerSettings) = GetServerSettings();
                                 if (success)
                                 {
                                     var successServiceGetMailServerConfigResponse = new ServiceOperationResponse(true);
-                                    if (rtSettings != null)
+                                    if (mailServerSettings != null)
                                     {
-                                        var resultData = new DataGetMailServerSettings(true, rtSettings);
+                                        var resultData = new DataGetMailServerSettings(true, mailServerSettings);
                                         var getMailServerConfigResult = JsonSerializer.Serialize(resultData);
                                         successServiceGetMailServerConfigResponse.Data = getMailServerConfigResult;
                                     }
@@ -271,7 +269,7 @@ public class IntegrationServiceCoordinator
                                 await ss.WriteStringAsync(modifySettingsResponseObjJson);
                                 continue;
                             case "users-get":
-                                List<SolveLor.Entities.Models.User> usersList = GetUsers();
+                                List<User> usersList = GetUsers();
                                 string usersListJson = JsonSerializer.Serialize(usersList);
                                 var usersListSerRes = new ServiceOperationResponse(true);
                                 usersListSerRes.Data = usersListJson;
@@ -279,7 +277,7 @@ public class IntegrationServiceCoordinator
                                 await ss.WriteStringAsync(usersListSerResJson ?? "");
                                 continue;
                             case "users-add":
-                                if (clientReq.Payload == String.Empty || clientReq.Payload == "")
+                                if (clientReq.Payload == String.Empty)
                                 {
                                     var invalidFormat = new ServiceOperationResponse();
                                     invalidFormat.Status = ServiceOperationResultStatus.InvalidSchema;
@@ -288,14 +286,14 @@ public class IntegrationServiceCoordinator
                                     await ss.WriteStringAsync(invalidformatPayload ?? "");
                                     continue;
                                 }
-                                SolveLor.Entities.Models.User newRegUser = JsonSerializer.Deserialize<SolveLor.Entities.Models.User>(clientReq.Payload);
-                                bool res = AddUser(newRegUser);
-                                var serviceStatus = new ServiceOperationResponse(true);
-                                var serviceStatusJson = JsonSerializer.Serialize(serviceStatus);
-                                await ss.WriteStringAsync(serviceStatusJson ?? "");
+                                User newRegUser = JsonSerializer.Deserialize<User>(clientReq.Payload);
+                                AddUser(newRegUser);
+                                var addUserResponse = new ServiceOperationResponse(true);
+                                var addUserResponseJson = JsonSerializer.Serialize(addUserResponse);
+                                await ss.WriteStringAsync(addUserResponseJson ?? "");
                                 continue;
                             case "users-check-existing-username":
-                                if (clientReq.Payload == String.Empty || clientReq.Payload == "")
+                                if (clientReq.Payload == String.Empty)
                                 {
                                     Program.Logger.LogError("Empty string");
                                     await ss.WriteStringAsync("ERR");
@@ -306,15 +304,15 @@ public class IntegrationServiceCoordinator
                                 {
                                     Program.Logger.LogWarning($"Username {clientReq.Payload} exists!");
                                 }
-                                var res2 = new ServiceOperationResponse(true);
-                                var res2Data = new DataCheckUserExists(isTaken);
-                                var res2DataJson = JsonSerializer.Serialize(res2Data);
-                                res2.Data = res2DataJson;
-                                var res2Json = JsonSerializer.Serialize(res2);
-                                await ss.WriteStringAsync(res2Json ?? "");
+                                var checkResponse = new ServiceOperationResponse(true);
+                                var userExistsData = new DataCheckUserExists(isTaken);
+                                var userExistsDataJson = JsonSerializer.Serialize(userExistsData);
+                                checkResponse.Data = userExistsDataJson;
+                                var checkResponseJson = JsonSerializer.Serialize(checkResponse);
+                                await ss.WriteStringAsync(checkResponseJson ?? "");
                                 continue;
                             case "users-get-hashed-password":
-                                if (clientReq.Payload == String.Empty || clientReq.Payload == "")
+                                if (clientReq.Payload == String.Empty)
                                 {
                                     Program.Logger.LogError("Empty user string");
                                     var errorHashPassword = new ServiceOperationResponse();
@@ -325,7 +323,7 @@ public class IntegrationServiceCoordinator
                                     continue;
                                 }
                                 string userHashedPassword = GetUsersHashedPassword(clientReq.Payload);
-                                if (userHashedPassword != String.Empty && userHashedPassword != "")
+                                if (userHashedPassword != String.Empty)
                                 {
                                     var hashResPass = new ServiceOperationResponse(true);
                                     hashResPass.Data = userHashedPassword;
@@ -343,7 +341,7 @@ public class IntegrationServiceCoordinator
                                 }
                                 continue;
                             case "users-edit":
-                                if (clientReq.Payload == String.Empty || clientReq.Payload == "")
+                                if (clientReq.Payload == String.Empty)
                                 {
                                     Program.Logger.LogError("Empty user string");
                                     var errInvalid = new ServiceOperationResponse();
@@ -353,14 +351,14 @@ public class IntegrationServiceCoordinator
                                     await ss.WriteStringAsync(errInvalidJson ?? "");
                                     continue;
                                 }
-                                SolveLor.Entities.Models.User modToUsr = JsonSerializer.Deserialize<SolveLor.Entities.Models.User>(clientReq.Payload);
-                                ModifyUser(modToUsr);
+                                User modifiedUser = JsonSerializer.Deserialize<User>(clientReq.Payload);
+                                ModifyUser(modifiedUser);
                                 var modUserRes = new ServiceOperationResponse(true);
                                 var modUserResJson = JsonSerializer.Serialize(modUserRes);
                                 await ss.WriteStringAsync(modUserResJson ?? "");
                                 continue;
                             case "users-delete":
-                                if (clientReq.Payload == String.Empty || clientReq.Payload == "")
+                                if (clientReq.Payload == String.Empty)
                                 {
                                     Program.Logger.LogError("Empty user string");
                                     var errInvalid = new ServiceOperationResponse();
@@ -370,7 +368,7 @@ public class IntegrationServiceCoordinator
                                     await ss.WriteStringAsync(errInvalidJson ?? "");
                                     continue;
                                 }
-                                List<SolveLor.Entities.Models.User> delUsers = JsonSerializer.Deserialize<List<SolveLor.Entities.Models.User>>(clientReq.Payload);
+                                List<User> delUsers = JsonSerializer.Deserialize<List<User>>(clientReq.Payload);
                                 bool deleteUsersRes = await DeleteUser(delUsers);
                                 var delUserRes = new ServiceOperationResponse(deleteUsersRes);
                                 var delUserResJson = JsonSerializer.Serialize(delUserRes);
@@ -388,7 +386,7 @@ public class IntegrationServiceCoordinator
                             case "token-cache-write":
                                 var tokenCacheWriteLogger = new Logger(LogAppComponent.Service, LogAppArea.Persistence);
                                 tokenCacheWriteLogger.SetLoggingLevel(LogLevels.Warning);
-                                if (clientReq.Payload == String.Empty || clientReq.Payload == "")
+                                if (clientReq.Payload == String.Empty)
                                 {
                                     Program.Logger.LogError("Empty token cache provided");
                                     var errTokenCache = new ServiceOperationResponse();
@@ -460,7 +458,7 @@ public class IntegrationServiceCoordinator
             }
 
             mailServer.Configure(ipAddr, 110, 25, MailServerSecurityMode.None, MailServerSecurityMode.None, null, null);
-            var userService = Program.ServiceProvider?.GetService(typeof(IEntityService<SolveLor.Entities.Models.User>)) as IEntityService<SolveLor.Entities.Models.User>;
+            var userService = Program.ServiceProvider?.GetService(typeof(IEntityService<User>)) as IEntityService<User>;
             MailServerManager.AuthenticateClientHandler = (username, password) =>
             {
                 var users = userService.FindAll().ToList();
@@ -469,9 +467,8 @@ public class IntegrationServiceCoordinator
                     if (user.UserName == username)
                     {
                         // Passwords are stored hashed. Convert the string to a SecureString and verify it against the hashed password.
-                        var securityString = ConvertToSecureString(password);
-                        var pwdValidRes = PasswordPBKDF2Hasher.VerifySHA256(securityString, user.PINHash);
-                        return pwdValidRes;
+                        var securePassword = ConvertToSecureString(password);
+                        return PasswordPBKDF2Hasher.VerifySHA256(securePassword, user.PINHash);
                     }
                 }
 
@@ -532,7 +529,7 @@ public class IntegrationServiceCoordinator
             newServerConfig.SMTP_SSL_TLS = settings.SmtpSecurityMode;
             newServerConfig.CertificatePath = settings.CertificatePath;
             newServerConfig.CertificatePassword = settings.CertificatePassword;
-            var entitySvc = Program.ServiceProvider?.GetService(typeof(IEntityService<SolveLor.Entities.Models.Server>)) as IEntityService<SolveLor.Entities.Models.Server>;
+            var entitySvc = Program.ServiceProvider?.GetService(typeof(IEntityService<Server>)) as IEntityService<Server>;
             bool result = entitySvc.Upsert(newServerConfig);
             if (!result)
             {
@@ -544,7 +541,7 @@ public class IntegrationServiceCoordinator
             }
 
             // Register the mail server's login handlers again
-            var userService = Program.ServiceProvider?.GetService(typeof(IEntityService<SolveLor.Entities.Models.User>)) as IEntityService<SolveLor.Entities.Models.User>;
+            var userService = Program.ServiceProvider?.GetService(typeof(IEntityService<User>)) as IEntityService<User>;
             MailServerManager.AuthenticateClientHandler = (username, password) =>
             {
                 var users = userService.FindAll().ToList();
@@ -553,9 +550,8 @@ public class IntegrationServiceCoordinator
                     if (user.UserName == username)
                     {
                         // Passwords are stored hashed. Convert the string to a SecureString and verify it against the hashed password.
-                        var securityString = ConvertToSecureString(password);
-                        var pwdValidRes = PasswordPBKDF2Hasher.VerifySHA256(securityString, user.PINHash);
-                        return pwdValidRes;
+                        var securePassword = ConvertToSecureString(password);
+                        return PasswordPBKDF2Hasher.VerifySHA256(securePassword, user.PINHash);
                     }
                 }
                 return false;
@@ -585,7 +581,7 @@ public class IntegrationServiceCoordinator
 
     private ServerResult StartServer()
     {
-        ServerResult success;
+        ServerResult result;
         try
         {
             var server = serverService.FindAll().ToList().FirstOrDefault();
@@ -603,8 +599,8 @@ public class IntegrationServiceCoordinator
                 server.CertificatePath,
                 X509CertificateProtector.DecodeString(server.CertificatePassword));
 
-            success = mailServer.StartServer();
-            switch (success)
+            result = mailServer.StartServer();
+            switch (result)
             {
                 case ServerResult.POP3PortInUse:
                     Program.Logger.LogError($"Server did not start since POP3 port {server.PopPortNumber} already in use.");
@@ -636,7 +632,7 @@ public class IntegrationServiceCoordinator
             Program.Logger.LogError("Exception: " + ex.Message);
             return ServerResult.OtherError;
         }
-        return success;
+        return result;
     }
 
     private bool StopServer()
@@ -659,20 +655,19 @@ public class IntegrationServiceCoordinator
 
     private ServerResult RestartServer()
     {
-        ServerResult success = ServerResult.Success;
+        ServerResult result = ServerResult.Success;
         if (mailServer.IsRunning())
         {
             mailServer.StopServer();
-            success = StartServer();
+            result = StartServer();
         }
 
-        return success;
+        return result;
     }
 
     private bool CheckIsMailServerRunning()
     {
-        var success = mailServer.IsRunning();
-        return success;
+        return mailServer.IsRunning();
     }
 
     private static SecureString ConvertToSecureString(string input)
@@ -692,7 +687,7 @@ public class IntegrationServiceCoordinator
         return securePassword;
     }
 
-    private bool AddUser(SolveLor.Entities.Models.User newUser)
+    private bool AddUser(User newUser)
     {
         Console.WriteLine($"Adding new user {newUser}");
         userService?.Insert(newUser);
@@ -701,7 +696,7 @@ public class IntegrationServiceCoordinator
         return true;
     }
 
-    private async Task<bool> DeleteUser(List<SolveLor.Entities.Models.User> usersToDelete)
+    private async Task<bool> DeleteUser(List<User> usersToDelete)
     {
         try
         {
@@ -735,13 +730,13 @@ public class IntegrationServiceCoordinator
         return true;
     }
 
-    private bool ModifyUser(SolveLor.Entities.Models.User modifiedUser)
+    private bool ModifyUser(User modifiedUser)
     {
         userService?.Update(modifiedUser);
         return true;
     }
 
-    private List<SolveLor.Entities.Models.User> GetUsers()
+    private List<User> GetUsers()
     {
         return userService.FindAll().ToList();
     }
@@ -786,8 +781,7 @@ public class IntegrationServiceCoordinator
             byte[]? data = mailUsers.GetTokenCache();
             if (data != null)
             {
-                var cacheStr = Convert.ToBase64String(data);
-                return cacheStr;
+                return Convert.ToBase64String(data);
             }
             return string.Empty;
         }

@@ -80,7 +80,7 @@ namespace ExchangeOnlineConnectorUtility.Service
 
     public class ConnectionStrings
     {
-        public string LocalDataBase { get; set; }
+        public string LocalDatabase { get; set; }
     }
 
     public class SoapSettingStrings

@@ -24,8 +24,8 @@ namespace ExchangeOnlineConnectorUtility.Service
         {
             try
             {
-               IntegrationServiceCoordinator msalCoordinator = new IntegrationServiceCoordinator();
-               await msalCoordinator.StartAsync(stoppingToken);
+               IntegrationServiceCoordinator coordinator = new IntegrationServiceCoordinator();
+               await coordinator.StartAsync(stoppingToken);
             }
             catch (Exception ex)
             {

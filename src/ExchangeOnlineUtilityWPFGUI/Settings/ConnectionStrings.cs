@@ -2,6 +2,6 @@ namespace ExchangeOnlineUtilityWPFGUI.Settings
 {
     public class ConnectionStrings
     {
-        public string LocalDataBase { get; set; }
+        public string LocalDatabase { get; set; }
     }
 }
