@@ -21,7 +21,7 @@ namespace ExchangeOnlineUtilityMigration
         /// <returns>Returns <c>true</c> if any document in the 'User' collection lacks 'UserName'; otherwise, <c>false</c></returns>
         public static bool CheckDBForVersion_1_2(string dbPath)
         {
-            bool newSchemaFound = false;
+            bool oldSchemaFound = false;
 
             if (!System.IO.File.Exists(dbPath))
             {
@@ -39,13 +39,13 @@ namespace ExchangeOnlineUtilityMigration
                     {
                         if (!user.AsDocument.ContainsKey("UserName"))
                         {
-                            newSchemaFound = true;
+                            oldSchemaFound = true;
                             break;
                         }
                     }
                 }
 
-                return newSchemaFound;
+                return oldSchemaFound;
             }
             catch (Exception ex)
             {

@@ -39,8 +39,7 @@ namespace ExchangeOnlineUtilityMigration
 
         public static bool CheckIfMigrateRequired()
         {
-            bool schemaMigrationRequired = DBMigrationHelper.CheckDBForVersion_1_2(AppContext.BaseDirectory + "LocalDatabase.db");
-            return schemaMigrationRequired;
+            return DBMigrationHelper.CheckDBForVersion_1_2(AppContext.BaseDirectory + "LocalDatabase.db");
         }
 
         public static void Migrate()

@@ -74,9 +74,8 @@ namespace ExchangeOnlineUtilityMigration
                 try
                 {
                     // reading the data from ${LocalAppData}\ExchangeConnectorUtility\tokens\msal_cache.txt
-                    string oldTempDir = GetImpersonatedUserLocalAppData(userToken);
-                    string oldVersFilePath = Path.Combine(Path.Combine(oldTempDir, "ExchangeConnectorUtility", "tokens"), "msal_cache.txt");
-                    TokenMigrationHelper.oldVersFilePath = oldVersFilePath;
+                    string localAppDataDir = GetImpersonatedUserLocalAppData(userToken);
+                    oldVersFilePath = Path.Combine(Path.Combine(localAppDataDir, "ExchangeConnectorUtility", "tokens"), "msal_cache.txt");
                     newVersFilePath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ExchangeConnectorUtility", "tokens"), "msalcache.dat");
 
                     if (!File.Exists(oldVersFilePath))
