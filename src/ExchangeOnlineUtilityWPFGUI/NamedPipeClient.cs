@@ -26,8 +26,7 @@ public static class NamedPipeClient
 
     public static async Task<bool> CheckServiceStatus()
     {
-        bool isRunning = IsServiceRunning();
-        return isRunning;
+        return IsServiceRunning();
     }
 
     public static void IPCBeforeTokenAccess(TokenCacheNotificationArgs args)
@@ -744,7 +743,7 @@ public static class NamedPipeClient
     #region Service Operations
     public static bool StartService()
     {
-        var targetStatus = TimeSpan.FromSeconds(20);
+        var timeout = TimeSpan.FromSeconds(20);
 
         try
         {
@@ -757,7 +756,7 @@ public static class NamedPipeClient
                 if (sc.Status != ServiceControllerStatus.Stopped || sc.Status != ServiceControllerStatus.Running)
                 {
                     sc.Start();
-                    sc.WaitForStatus(ServiceControllerStatus.Running, targetStatus);
+                    sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
 
                     return sc.Status == ServiceControllerStatus.Running;
                 }
@@ -779,7 +778,7 @@ public static class NamedPipeClient
 
     private static bool StopService()
     {
-        var targetStatus = TimeSpan.FromSeconds(20);
+        var timeout = TimeSpan.FromSeconds(20);
 
         try
         {
@@ -792,7 +791,7 @@ public static class NamedPipeClient
                 if (sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.Paused)
                 {
                     sc.Stop();
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped, targetStatus);
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
 
                     return sc.Status == ServiceControllerStatus.Stopped;
                 }

@@ -38,12 +38,12 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
             About_ProductVersionLabel_Text = Strings.About_ProductVersionLabel_Text + ":";
             About_ButtonClose_Text = Strings.About_ButtonClose_Text;
 
-            Version version = Assembly.GetEntryAssembly().GetName().Version;
+            Version assemblyVersion = Assembly.GetEntryAssembly().GetName().Version;
 
-            int major = version.Major;
-            int minor = version.Minor;
-            int build = version.Build;
-            int revision = version.Revision;
+            int major = assemblyVersion.Major;
+            int minor = assemblyVersion.Minor;
+            int build = assemblyVersion.Build;
+            int revision = assemblyVersion.Revision;
 
             Version = $"{major}." +
                          $"{minor}." +

@@ -157,7 +157,7 @@ public partial class AddServerViewModel : BaseViewModel
             {
                 Logger.LogException(dialogEx, nameof(Import), 208);
                 popupDialog.SetDialog(DialogType.Error, dialogEx.Message);
-                await DialogHost.Show(popupDialog, "ErrorServerSettingsDialogManager");
+                await DialogHost.Show(popupDialog, ErrorServerSettingsDialogIdentifier);
             }
         }
         finally

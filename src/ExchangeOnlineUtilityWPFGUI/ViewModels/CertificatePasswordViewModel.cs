@@ -63,7 +63,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
         /// Method checks the certificate path and password
         /// </summary>
         /// <returns>Task that represents the asynchronous operation</returns>
-        [RelayCommand(CanExecute = nameof(CanCheckCerticate))]
+        [RelayCommand(CanExecute = nameof(CanCheckCertificate))]
         public async Task CheckCertificatePassword()
         {
             // Get ViewModel and Mode Instances
@@ -93,7 +93,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
         /// Method to determine if CheckCertificatePassword can run
         /// </summary>
         /// <returns>True if can execute, false otherwise</returns>
-        public bool CanCheckCerticate() => true;
+        public bool CanCheckCertificate() => true;
 
         /// <summary>
         /// Method to attempt to authenticate certificate

@@ -39,7 +39,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
         /// Collection view source
         /// </summary>
         [ObservableProperty]
-        private System.Windows.Data.CollectionViewSource collViewSource = new();
+        private CollectionViewSource collViewSource = new();
 
         /// <summary>
         /// List of users to delete

@@ -98,8 +98,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 
                 App.Current.RefreshCurrentCulture();
 
-                string tempString = Strings.ModifyUserView_ChangePromptLabel_Text + " " + ModifyUserView_TextBox_MicrosoftEmailAddress_Text;
-                ModifyUserView_TextBox_UsernamePasswordChangeMessage_Text = tempString;
+                ModifyUserView_TextBox_UsernamePasswordChangeMessage_Text = Strings.ModifyUserView_ChangePromptLabel_Text + " " + ModifyUserView_TextBox_MicrosoftEmailAddress_Text;
             }
         }
 
@@ -129,7 +128,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
         #region Commands
 
         [RelayCommand(CanExecute = nameof(CanChangeLoginInfo))]
-        public async Task ChangeLoginInfo(object ojb)
+        public async Task ChangeLoginInfo(object parameter)
         {
             //Get new password
             ConfirmPasswordEventArgs passwordConfirmArgs = new ConfirmPasswordEventArgs();
@@ -138,16 +137,16 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
             bool userExists = false;
 
             //Check if username selected is already in use and not the original username
-            ServiceOperationResponse loginCheckConn = await NamedPipeClient.CheckExistingUsername(LoginUsername);
-            if (loginCheckConn.Status == ServiceOperationResultStatus.ServiceDown)
+            ServiceOperationResponse usernameCheckResponse = await NamedPipeClient.CheckExistingUsername(LoginUsername);
+            if (usernameCheckResponse.Status == ServiceOperationResultStatus.ServiceDown)
             {
                 App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>().SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
                 await DialogHost.Show(App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>(), ErrorModifyUserDialogManagerIdentifier);
                 return;
             }
-            else if(loginCheckConn.Status == ServiceOperationResultStatus.OK)
+            else if(usernameCheckResponse.Status == ServiceOperationResultStatus.OK)
             {
-                DataCheckUserExists? checkResult = JsonSerializer.Deserialize<DataCheckUserExists>(loginCheckConn.Data);
+                DataCheckUserExists? checkResult = JsonSerializer.Deserialize<DataCheckUserExists>(usernameCheckResponse.Data);
                 
                 if (checkResult != null)
                 {
@@ -173,8 +172,8 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
             if (!userExists)
             {
                 //Verify current from database
-                ServiceOperationResponse passwordCheckConn = await NamedPipeClient.GetUsersHashPassword(Email);
-                if (passwordCheckConn.Status == ServiceOperationResultStatus.ServiceDown)
+                ServiceOperationResponse passwordHashResponse = await NamedPipeClient.GetUsersHashPassword(Email);
+                if (passwordHashResponse.Status == ServiceOperationResultStatus.ServiceDown)
                 {
                     App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>().SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
                     await DialogHost.Show(App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>(), ErrorModifyUserDialogManagerIdentifier);
@@ -183,7 +182,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                 else
                 {
                     //Compare securely entered current password with db hash
-                    bool currentPasswordConfirmResult = PasswordPBKDF2Hasher.VerifySHA256(passwordConfirmArgs.currentPassword, passwordCheckConn.Data);
+                    bool currentPasswordConfirmResult = PasswordPBKDF2Hasher.VerifySHA256(passwordConfirmArgs.currentPassword, passwordHashResponse.Data);
                     if (currentPasswordConfirmResult)
                     {
                         //Current password confirmed, now compare new and confirm new passwords for equality
@@ -191,7 +190,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                         if (newPasswordsMatchResult)
                         {
                             //Confirm new password is not the same as current password
-                            bool passwordsMatchTest = PasswordPBKDF2Hasher.VerifySHA256(passwordConfirmArgs.newPassword, passwordCheckConn.Data);
+                            bool passwordsMatchTest = PasswordPBKDF2Hasher.VerifySHA256(passwordConfirmArgs.newPassword, passwordHashResponse.Data);
                             if (passwordsMatchTest)
                             {
                                 App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>().SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_NewPasswordMatchesCurrentPassword_Text);
@@ -303,27 +302,27 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                 return false;
             }
 
-            nint thisStringPtr = IntPtr.Zero;
-            nint sStringPtr = IntPtr.Zero;
+            IntPtr firstStringPtr = IntPtr.Zero;
+            IntPtr secondStringPtr = IntPtr.Zero;
             try
             {
-                thisStringPtr = Marshal.SecureStringToBSTR(secureString1);
-                sStringPtr = Marshal.SecureStringToBSTR(secureString2);
-                string? thisString = Marshal.PtrToStringBSTR(thisStringPtr);
-                string? tempString = Marshal.PtrToStringBSTR(sStringPtr);
+                firstStringPtr = Marshal.SecureStringToBSTR(secureString1);
+                secondStringPtr = Marshal.SecureStringToBSTR(secureString2);
+                string? firstString = Marshal.PtrToStringBSTR(firstStringPtr);
+                string? secondString = Marshal.PtrToStringBSTR(secondStringPtr);
 
-                return thisString.Equals(tempString);
+                return firstString.Equals(secondString);
             }
             finally
             {
-                if ((IntPtr.Zero != thisStringPtr))
+                if (firstStringPtr != IntPtr.Zero)
                 {
-                    Marshal.ZeroFreeBSTR(thisStringPtr);
+                    Marshal.ZeroFreeBSTR(firstStringPtr);
                 }
 
-                if ((IntPtr.Zero != sStringPtr))
+                if (secondStringPtr != IntPtr.Zero)
                 {
-                    Marshal.ZeroFreeBSTR(sStringPtr);
+                    Marshal.ZeroFreeBSTR(secondStringPtr);
                 }
             }
         }
@@ -334,7 +333,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                 return true;
             }
 
-            nint unmanagedString = IntPtr.Zero;
+            IntPtr unmanagedString = IntPtr.Zero;
 
             try
             {

@@ -102,7 +102,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
         /// <summary>
         /// Property indicating if there are users that are selected (checked) in the <see cref="Users"/> collection
         /// </summary>
-        private bool AreUsersSelected => FilteredUsers.Any(u => u.IsSelected.Equals(true));
+        private bool AreUsersSelected => FilteredUsers.Any(u => u.IsSelected);
 
         /// <summary>
         /// Adds a new filter to the <see cref="CollViewSource"/> if a user selection exists.
@@ -165,7 +165,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
         }
 
         /// <summary>
-        /// Deletes the queried <see cref="UserModel"/> entities via calling the Web Service <see cref="NamedPipeClient.DeleteUsers(List{ExchangeOnlineUtilityWPFGUI.Models.User})"/>
+        /// Deletes the queried <see cref="UserModel"/> entities via calling the Web Service <see cref="NamedPipeClient.DeleteUsers(List{SolveLor.Entities.Models.User})"/>
         ///  in <see cref="ExchangeOnlineUtilityWPFGUI.ViewModels.ConfirmDeleteViewModel"/> when the 'Accept'? button is pressed.
         /// </summary>
         [RelayCommand(CanExecute = nameof(CanDeleteUsers))]
@@ -177,21 +177,21 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                 {
                     PopupDialogViewModel? popupEntry = App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>()!;
                     popupEntry.SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
-                    await DialogHost.Show(popupEntry, "ErrorUserDialogManager");
+                    await DialogHost.Show(popupEntry, ErrorUserDialogIdentifier);
                     return;
                 }
 
                 var users = CollViewSource!.Source as ObservableCollection<UserModel>;
 
                 // 'AreUsersSelected' property validation
-                if (FilteredUsers.Count <= 0 && !FilteredUsers.Any(u => u.IsSelected.Equals(true)) || (users.Where(u => u.IsSelected.Equals(true)).ToList()).Count <= 0)
+                if (FilteredUsers.Count <= 0 && !FilteredUsers.Any(u => u.IsSelected) || (users.Where(u => u.IsSelected).ToList()).Count <= 0)
                 {
                     // Skip deletion step when no users are selected
                 }
                 else
                 {
-                    var filteredUsers = FilteredUsers.Where(u => u.IsSelected.Equals(true));
-                    ObservableCollection<UserModel> usersToDelete = filteredUsers.Where(u => u.IsSelected.Equals(true)).ToObservableCollection();
+                    var filteredUsers = FilteredUsers.Where(u => u.IsSelected);
+                    ObservableCollection<UserModel> usersToDelete = filteredUsers.Where(u => u.IsSelected).ToObservableCollection();
 
                     // Uncheck users that are checked if user is 'denied' action.
                     Dictionary<int, bool> uncheckUsers = new();
@@ -205,21 +205,21 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                     ConfirmDeleteViewModel? viewModel = App.Current.ServiceProvider?.GetRequiredService<ConfirmDeleteViewModel>();
                     viewModel!.SetUsersToDelete(ref usersToDelete);
 
-                    var result = await DialogHost.Show(viewModel, "DeleteUserDialogManager");
+                    var result = await DialogHost.Show(viewModel, DeleteUserDialogIdentifier);
 
-                    if(result is bool && (bool)result)
+                    if(result is true)
                     {
-                        var modifyUsers = filteredUsers.Where(u => u.IsSelected.Equals(true)).ToList();
+                        var selectedUsers = filteredUsers.Where(u => u.IsSelected).ToList();
 
                         // Delete users
-                        var dSuccess = await NamedPipeClient.DeleteUsers(mapper.Map<List<SolveLor.Entities.Models.User>>(modifyUsers));
+                        var deleteResponse = await NamedPipeClient.DeleteUsers(mapper.Map<List<SolveLor.Entities.Models.User>>(selectedUsers));
 
                         // Error occurred when deleting
-                        if (dSuccess.Status == ServiceOperationResultStatus.ServiceDown)
+                        if (deleteResponse.Status == ServiceOperationResultStatus.ServiceDown)
                         {
                             PopupDialogViewModel? popupEntry = App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>()!;
                             popupEntry.SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
-                            await DialogHost.Show(popupEntry, "ErrorUserDialogManager");
+                            await DialogHost.Show(popupEntry, ErrorUserDialogIdentifier);
                         }
 
                         // Refresh users
@@ -230,9 +230,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                         // Get the from the confirm delete view usersToDelete collection, note that the collection
                         // has the IsSelected property modified by DataGrid but the checkbox state to the backend
                         // list was lost.
-                        var checkboxes = usersToDelete;
-
-                        foreach (UserModel user in checkboxes)
+                        foreach (UserModel user in usersToDelete)
                         {
                             if (uncheckUsers.ContainsKey(user.Id))
                             { 
@@ -258,7 +256,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
         }
 
         /// <summary>
-        /// Adds the user via calling <see cref="NamedPipeClient.AddUser(UserModel)"/> from a user input dialog
+        /// Adds the user via calling <see cref="NamedPipeClient.CreateNewUser(SolveLor.Entities.Models.User)"/> from a user input dialog
         /// </summary>
         [RelayCommand(CanExecute = nameof(CanAddUser), AllowConcurrentExecutions = true)]
         public async Task AddUser()
@@ -275,9 +273,9 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                     return;
                 }
 
-                RegisteredUser? register = await userAuthenticator.RegisterUser();
+                RegisteredUser? registeredUser = await userAuthenticator.RegisterUser();
 
-                UserModel newUser = mapper.Map<UserModel>(register);
+                UserModel newUser = mapper.Map<UserModel>(registeredUser);
 
                 AddUserViewModel? addUserViewModel = App.Current.ServiceProvider?.GetRequiredService<AddUserViewModel>();
 
@@ -316,8 +314,6 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                             popupEntry.SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
                             await DialogHost.Show(popupEntry, ErrorUserDialogIdentifier);
                         }
-
-                        _ = result.Status;
                     }
                 }
             }
@@ -326,16 +322,16 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                 Logger.LogException(msalEx);
                 PopupDialogViewModel? popupEntry = App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>()!;
 
-                var logMessage = msalEx.Message.Contains("Invalid resource") ? Strings.PopupDialog_TextBox_ErrorUserDoesNotHavePermission_Text : Strings.PopupDialog_TextBox_ErrorUserIsNotInDomain_Text;
-                popupEntry.SetDialog(DialogType.Error, logMessage);
+                var dialogMessage = msalEx.Message.Contains("Invalid resource") ? Strings.PopupDialog_TextBox_ErrorUserDoesNotHavePermission_Text : Strings.PopupDialog_TextBox_ErrorUserIsNotInDomain_Text;
+                popupEntry.SetDialog(DialogType.Error, dialogMessage);
                 await DialogHost.Show(popupEntry, ErrorUserDialogIdentifier);
             }
             catch(MsalClientException msalClient)
             {
                 Logger.LogException(msalClient);
                 PopupDialogViewModel? popupEntry = App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>()!;
-                var logMessage = msalClient.Message.Contains("User canceled authentication") ? Strings.PopupDialog_TextBox_ErrorUserCanceledAuthentication_Text : msalClient.Message;
-                popupEntry.SetDialog(DialogType.Error, logMessage); 
+                var dialogMessage = msalClient.Message.Contains("User canceled authentication") ? Strings.PopupDialog_TextBox_ErrorUserCanceledAuthentication_Text : msalClient.Message;
+                popupEntry.SetDialog(DialogType.Error, dialogMessage); 
                 await DialogHost.Show(popupEntry, ErrorUserDialogIdentifier);
             }
             catch (Exception ex)
@@ -362,21 +358,21 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
         {
             try 
             {
-                if (CollViewSource!.Source is ObservableCollection<UserModel> users && (FilteredUsers.Count <= 0 && !FilteredUsers.Any(u => u.IsSelected.Equals(true)) || (users.Where(u => u.IsSelected.Equals(true)).ToList()).Count <= 0))
+                if (CollViewSource!.Source is ObservableCollection<UserModel> users && (FilteredUsers.Count <= 0 && !FilteredUsers.Any(u => u.IsSelected) || (users.Where(u => u.IsSelected).ToList()).Count <= 0))
                 {
                     // Skip modification when no selection...
                 }
                 else
                 {
-                    var filteredUsers = FilteredUsers.Where(u => u.IsSelected.Equals(true));
-                    UserModel userToModify = filteredUsers.Where(u => u.IsSelected.Equals(true)).ToObservableCollection()[0];
+                    var filteredUsers = FilteredUsers.Where(u => u.IsSelected);
+                    UserModel userToModify = filteredUsers.Where(u => u.IsSelected).ToObservableCollection()[0];
 
                     ModifyUserViewModel? viewModel = App.Current.ServiceProvider?.GetRequiredService<ModifyUserViewModel>();
                     viewModel!.SetModelInstance(userToModify);
 
-                    var result = await DialogHost.Show(viewModel, "ModifyUserDialogManager");
+                    var result = await DialogHost.Show(viewModel, ModifyUserDialogIdentifier);
 
-                    if (result is bool && (bool)result)
+                    if (result is true)
                     {
                         bool hasDataChanged = false;
 
@@ -404,7 +400,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                             {
                                 PopupDialogViewModel? popupEntry = App.Current!.ServiceProvider!.GetRequiredService<PopupDialogViewModel>()!;
                                 popupEntry.SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
-                                await DialogHost.Show(popupEntry, "ErrorModifyUserDialogManager");
+                                await DialogHost.Show(popupEntry, ErrorModifyUserDialogManagerIdentifier);
                             }
 
                             await RefreshUsers();
@@ -431,7 +427,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
             ModifyUserViewModel? editViewModel = App.Current.ServiceProvider?.GetRequiredService<ModifyUserViewModel>();
             editViewModel!.SetModelInstance(user);
 
-            var dialogResult = await DialogHost.Show(editViewModel, "ModifyUserDialogManager");
+            var dialogResult = await DialogHost.Show(editViewModel, ModifyUserDialogIdentifier);
 
             if (dialogResult is bool accepted && accepted)
             {
@@ -459,7 +455,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                     {
                         PopupDialogViewModel? popupEntry = App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>()!;
                         popupEntry.SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
-                        await DialogHost.Show(popupEntry, "ErrorModifyUserDialogManager");
+                        await DialogHost.Show(popupEntry, ErrorModifyUserDialogManagerIdentifier);
                         return;
                     }
 

@@ -83,7 +83,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                 {
                     var errorMessage = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
                     errorMessage.SetDialog(DialogType.Error, Resources.Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
-                    await DialogHost.Show(errorMessage, "ServerSettingsDialogManager");
+                    await DialogHost.Show(errorMessage, ServerSettingsDialogIdentifier);
                     return;
                 }
 
@@ -92,9 +92,9 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 
                 var addServerVM = App.Current.ServiceProvider.GetRequiredService<AddServerViewModel>();
                 addServerVM.SetModelInstance(Server);
-                var result = await DialogHost.Show(addServerVM, "ServerSettingsDialogManager");
+                var result = await DialogHost.Show(addServerVM, ServerSettingsDialogIdentifier);
 
-                if ((result is bool booleanvar && booleanvar))
+                if (result is true)
                 {
                     Server = (Models.ServerModel)addServerVM.ModelInstance;
                     if (await Save(Server))
@@ -105,25 +105,25 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                             // Show dialog error and set applicationwindow to server stopped
                             PopupDialogViewModel errorMessageWindowServiceUnreachable = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
                             errorMessageWindowServiceUnreachable.SetDialog(DialogType.Error, Resources.Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
-                            await DialogHost.Show(errorMessageWindowServiceUnreachable, "ErrorServerSettingsDialogManager");
+                            await DialogHost.Show(errorMessageWindowServiceUnreachable, ErrorServerSettingsDialogIdentifier);
                             ServerRunning = false;
                             ServerStatusString = Resources.Strings.ServerStatus_Iddle;
                         } else if (mailServerStatus.Status == ServiceOperationResultStatus.OK)
                         {
                             // Restart Server
 
-                            var dataRestartMailServer = await NamedPipeClient.RestartMailServer();
+                            var restartResponse = await NamedPipeClient.RestartMailServer();
 
-                            if (dataRestartMailServer.Status == ServiceOperationResultStatus.ServiceDown)
+                            if (restartResponse.Status == ServiceOperationResultStatus.ServiceDown)
                             {
                                 PopupDialogViewModel errorMessageWindowServiceUnreachable = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
                                 errorMessageWindowServiceUnreachable.SetDialog(DialogType.Error, Resources.Strings.PopupDialog_TextBox_WindowServiceUnreachable_Text);
-                                await DialogHost.Show(errorMessageWindowServiceUnreachable, "ErrorServerSettingsDialogManager");
+                                await DialogHost.Show(errorMessageWindowServiceUnreachable, ErrorServerSettingsDialogIdentifier);
                                 ServerRunning = false;
                                 ServerStatusString = Resources.Strings.ServerStatus_Iddle;
-                            } else if (dataRestartMailServer.Status == ServiceOperationResultStatus.OK_WITH_DATA)
+                            } else if (restartResponse.Status == ServiceOperationResultStatus.OK_WITH_DATA)
                             {
-                                ServerResult serverResult = JsonSerializer.Deserialize<ServerResult>(dataRestartMailServer.Data);
+                                ServerResult serverResult = JsonSerializer.Deserialize<ServerResult>(restartResponse.Data);
                                 // Set Server Running to false will be the UI error state of final result
 
                                 ServerRunning = false;
@@ -152,10 +152,10 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                                 }
                                 PopupDialogViewModel errorMessageWindowServiceUnreachable = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
                                 errorMessageWindowServiceUnreachable.SetDialog(DialogType.Error, errorResultIssue);
-                                await DialogHost.Show(errorMessageWindowServiceUnreachable, "ErrorServerSettingsDialogManager");
+                                await DialogHost.Show(errorMessageWindowServiceUnreachable, ErrorServerSettingsDialogIdentifier);
 
                                 return;
-                            } else if (dataRestartMailServer.Status == ServiceOperationResultStatus.UNKNOWN)
+                            } else if (restartResponse.Status == ServiceOperationResultStatus.UNKNOWN)
                             {
                                 ServerRunning = false;
                                 ServerStatusString = Resources.Strings.ServerStatus_Error;
@@ -163,7 +163,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                                 string errorResultIssue = Resources.Strings.ServerStatus_Error_Other;
                                 PopupDialogViewModel errorMessageWindowServiceUnreachable = App.Current.ServiceProvider.GetRequiredService<PopupDialogViewModel>();
                                 errorMessageWindowServiceUnreachable.SetDialog(DialogType.Error, errorResultIssue);
-                                await DialogHost.Show(errorMessageWindowServiceUnreachable, "ErrorServerSettingsDialogManager");
+                                await DialogHost.Show(errorMessageWindowServiceUnreachable, ErrorServerSettingsDialogIdentifier);
                                 return;
                             }
                             else
@@ -177,7 +177,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
             }
             catch (Exception ex)
             {
-                Logger.LogException(ex, "ServerSettings");
+                Logger.LogException(ex);
                 ServerStatusString = ex.Message + ". " + ex.StackTrace;
             }
         }
@@ -349,7 +349,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 
         private async Task RefreshServer()
         {
-            Server = default;
+            Server = null;
             try
             {
                 ServiceOperationResponse ResponseGetSettings = await NamedPipeClient.GetMailServerSettings();
@@ -367,7 +367,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
 
                     if (Settings.DataExists)
                     {
-                        if (Settings.ServerSettings == default)
+                        if (Settings.ServerSettings == null)
                         {
                             logger.LogFatal("Server settings is empty when service reported data exists");
                             return;
@@ -440,24 +440,24 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                 App.Current.RefreshCurrentCulture();
 
                 // Check status of windows service
-                bool ServiceStatusCheck = await NamedPipeClient.CheckServiceStatus();
+                bool isServiceRunning = await NamedPipeClient.CheckServiceStatus();
 
-                StatusColor = ServiceStatusCheck ? Brushes.Green : Brushes.Red;
-                WindowsServiceStatusString = ServiceStatusCheck ? Resources.Strings.ServiceStatus_Online : Resources.Strings.ServiceStatus_Offline;
+                StatusColor = isServiceRunning ? Brushes.Green : Brushes.Red;
+                WindowsServiceStatusString = isServiceRunning ? Resources.Strings.ServiceStatus_Online : Resources.Strings.ServiceStatus_Offline;
 
-                if (ServiceStatusCheck)
+                if (isServiceRunning)
                 {
                     var prevServerRunningStatus = ServerRunning;
 
                     // Check if the SMTP & POP3 server is running, set the status as necessary
-                    var ServerStatusCheck = await NamedPipeClient.CheckMailServerStatus();
+                    var mailServerStatus = await NamedPipeClient.CheckMailServerStatus();
 
-                    if (ServerStatusCheck.Status == ServiceOperationResultStatus.ServiceDown)
+                    if (mailServerStatus.Status == ServiceOperationResultStatus.ServiceDown)
                     {
                         ServerRunning = false;
                         ServerStatusString = Resources.Strings.ServerStatus_Iddle;
                     }
-                    else if (ServerStatusCheck.Status == ServiceOperationResultStatus.OK)
+                    else if (mailServerStatus.Status == ServiceOperationResultStatus.OK)
                     {
                         ServerRunning = true;
                         ServerStatusString = Resources.Strings.ServerStatus_Running;

@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.Messaging.Messages;
 namespace ExchangeOnlineUtilityWPFGUI.ViewModels.Events
 {
     /// <summary>
-    /// 服务状态变更的消息类
+    /// Message sent when the service status changes.
     /// </summary>
     public class ServiceStatusChangedMessage : ValueChangedMessage<bool>
     {
