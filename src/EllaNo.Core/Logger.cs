@@ -426,7 +426,7 @@ namespace EllaNo.Core
             string entry = LogEntryTag(level) + " ";
 
             // Add timestamp
-            entry += DateTime.Now.ToString("MMM d hh:mm:ss");
+            entry += DateTime.Now.ToString("MMM d HH:mm:ss");
 
             // Add the method name and line number if they are provided
             if (!string.IsNullOrEmpty(memberName))
@@ -511,8 +511,6 @@ namespace EllaNo.Core
                         {
                             break;
                         }
-
-                        count++;
                     } while (count++ < 5);
                 }
             }

@@ -76,6 +76,7 @@ namespace EllaNo.Core
                 String claimlastname = String.Empty;
 
                 List<Claim> claims = authResult.ClaimsPrincipal.Claims.ToList();
+                claimemail = claims.Find(claim => claim.Type == "preferred_username").Value;
                 foreach (var claim in authResult.ClaimsPrincipal.Claims.Where(claim => claim.Type == "name"))
                 {
                     String[] name = claim.Value.Split(" ");
@@ -83,8 +84,7 @@ namespace EllaNo.Core
                     if (name.Length > 0)
                     {
                         claimfirstname = name[0];
-                        claimlastname = name.Length > 1 ? name[1] : String.Empty;
-                        claimemail = claims.Find(claim => claim.Type == "preferred_username").Value;
+                        claimlastname = name.Length > 1 ? String.Join(" ", name.Skip(1)) : String.Empty;
                     }
                 }
 

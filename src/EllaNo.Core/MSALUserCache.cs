@@ -194,8 +194,9 @@ namespace EllaNo.Core
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                _logger.LogException(ex);
                 return new(false, accessToken, refreshToken, user);
             }
 

@@ -62,7 +62,7 @@ namespace EllaNo.Core
                 logger.LogError("Username has not been set. Do not connect to Microsoft SMTP Server.");
                 return false;
             }
-            if ((username.Contains("live.com")) || (username.Contains("outlook.com")) || (username.Contains("hotmail.com")))
+            if ((username.Contains("live.com", StringComparison.OrdinalIgnoreCase)) || (username.Contains("outlook.com", StringComparison.OrdinalIgnoreCase)) || (username.Contains("hotmail.com", StringComparison.OrdinalIgnoreCase)))
             {
                 logger.LogWarning("Using Personal Account. Connecting to smtp-mail.outlook.com");
                 hostname = "smtp-mail.outlook.com";
@@ -131,7 +131,7 @@ namespace EllaNo.Core
             {
                 String encodedusernpassword = Base64Encode($"user={username}\u0001auth=Bearer {accessToken}\u0001\u0001");
                 string response = SendCommand("AUTH XOAUTH2 " + encodedusernpassword, false);
-                if (!response.StartsWith("235") && !response.StartsWith("334"))
+                if (!response.StartsWith("235"))
                 {
                     logger.LogError("Did not receive OK AUTH response");
                     logger.LogError("S: [" + response + "]");
@@ -286,6 +286,9 @@ namespace EllaNo.Core
                 writer.WriteLine(command);
                 logger.LogWarning("Sent command to SMTP server.");
                 response = reader.ReadLine();
+                // A multi-line reply ends with the line whose code is followed by a space, not by '-'.
+                while (response != null && response.Length > 3 && response[3] == '-')
+                    response = reader.ReadLine();
                 logger.LogWarning("MS S: " + response);
             }
             catch (Exception ex)

@@ -34,9 +34,10 @@ namespace EllaNo.Core
             int len = outBuffer.Length;
 
             // If length is more than buffer read, cap length at buffer read
-            if (len > 65535)
+            // (an even count, so that no two-byte character is split)
+            if (len > 65534)
             {
-                len = 65535;
+                len = 65534;
             }
 
             ioStream.WriteByte((byte)(len / 256));

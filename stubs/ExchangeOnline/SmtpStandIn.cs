@@ -1,7 +1,7 @@
 // Stand-in for Office 365's SMTP submission server (smtp.office365.com:587): STARTTLS, AUTH XOAUTH2 with the bearer token
 // kept in the mailbox folder, MAIL FROM only as the authenticated mailbox, and each accepted message stored, un-dot-stuffed
 // and headed by "Return-Path: <MAIL FROM address>" as a delivering server adds it, as <root>/<recipient>/received/*.eml
-// for every recipient.
+// for every recipient. Each line of a reply goes in a write of its own.
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
@@ -132,10 +132,14 @@ public static class SmtpStandIn
             return rest.StartsWith('<') && end > 0 ? rest[1..end] : null;
         }
 
+        /// <summary>Each line of a reply in a write of its own, as a multi-line reply may arrive in several packets.</summary>
         private async Task WriteAsync(params string[] lines)
         {
-            await stream.WriteAsync(Encoding.Latin1.GetBytes(string.Concat(lines.Select(l => l + "\r\n"))));
-            await stream.FlushAsync();
+            foreach (string line in lines)
+            {
+                await stream.WriteAsync(Encoding.Latin1.GetBytes(line + "\r\n"));
+                await stream.FlushAsync();
+            }
         }
     }
 }

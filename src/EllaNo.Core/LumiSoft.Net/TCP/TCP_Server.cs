@@ -144,12 +144,19 @@ namespace LumiSoft.Net.TCP
                 {
                     client = await listener.AcceptAsync();
                 }
+                catch (SocketException error) when (IsRunning && error.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionAborted)
+                {
+                    // The client gave up before it was accepted; the listener goes on.
+                    continue;
+                }
                 catch (Exception)
                 {
                     // The listener was closed by Stop().
                     return;
                 }
 
+                var session = new T();
+                session.Init(client, binding, SessionIdleTimeout);
                 lock (_lock)
                 {
                     if (MaxConnections > 0 && _sessions.Count >= MaxConnections)
@@ -157,12 +164,6 @@ namespace LumiSoft.Net.TCP
                         client.Dispose();
                         continue;
                     }
-                }
-
-                var session = new T();
-                session.Init(client, binding, SessionIdleTimeout);
-                lock (_lock)
-                {
                     _sessions.Add(session);
                 }
                 session.Disconnected += (s, e) =>
