@@ -147,7 +147,7 @@ public static class NamedPipeClient
         {
             PipeMutex.WaitOne();
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -195,7 +195,7 @@ public static class NamedPipeClient
         {
             PipeMutex.WaitOne();
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -243,7 +243,7 @@ public static class NamedPipeClient
         {
             PipeMutex.WaitOne();
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -291,7 +291,7 @@ public static class NamedPipeClient
         {
             PipeMutex.WaitOne();
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -339,7 +339,7 @@ public static class NamedPipeClient
         {
             PipeMutex.WaitOne();
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -389,7 +389,7 @@ public static class NamedPipeClient
             string serverSettingsJson = JsonSerializer.Serialize(settings);
 
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -437,7 +437,7 @@ public static class NamedPipeClient
         {
             PipeMutex.WaitOne();
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -487,7 +487,7 @@ public static class NamedPipeClient
             string newUserJson = JsonSerializer.Serialize(newUser);
 
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -535,7 +535,7 @@ public static class NamedPipeClient
         {
             PipeMutex.WaitOne();
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -583,7 +583,7 @@ public static class NamedPipeClient
         {
             PipeMutex.WaitOne();
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -633,7 +633,7 @@ public static class NamedPipeClient
             string editedUserJson = JsonSerializer.Serialize(editedUser);
 
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -683,7 +683,7 @@ public static class NamedPipeClient
             string usersToDeleteJson = JsonSerializer.Serialize(usersToDelete);
 
             using var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
-            await pipeClient.ConnectAsync();
+            await pipeClient.ConnectAsync(5000);
 
             var ss = new StreamString(pipeClient);
 
@@ -753,7 +753,7 @@ public static class NamedPipeClient
                 {
                     return true; //service already running
                 }
-                if (sc.Status != ServiceControllerStatus.Stopped || sc.Status != ServiceControllerStatus.Running)
+                if (sc.Status == ServiceControllerStatus.Stopped)
                 {
                     sc.Start();
                     sc.WaitForStatus(ServiceControllerStatus.Running, timeout);

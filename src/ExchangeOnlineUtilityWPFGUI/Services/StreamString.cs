@@ -47,7 +47,7 @@ namespace ExchangeOnlineUtilityWPFGUI
             while (totalRead < len)
             {
                 int read = await ioStream.ReadAsync(inBuffer, totalRead, len - totalRead);
-                if (read == 0) break;
+                if (read == 0) return string.Empty;
                 totalRead += read;
             }
             return streamEncoding.GetString(inBuffer);

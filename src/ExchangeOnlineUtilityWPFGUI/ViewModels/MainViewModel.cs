@@ -39,7 +39,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                 }
 
                 IEnumerable<object> viewModels = App.Current.ServiceProvider.GetServices(typeof(BaseViewModel));
-                NextViewModel = (BaseViewModel)viewModels.FirstOrDefault(vm => vm.GetType().Equals(m.Value.NextCommand.ViewModel), typeof(UsersListViewModel));
+                NextViewModel = (BaseViewModel)viewModels.FirstOrDefault(vm => vm.GetType().Equals(m.Value.NextCommand.ViewModel), new UsersListViewModel());
                 NextViewModel.SetModelInstance(m.Value.NextCommand.ModelInstance);
                 NavigateNextCommand.NotifyCanExecuteChanged();
                 NavigateNext();

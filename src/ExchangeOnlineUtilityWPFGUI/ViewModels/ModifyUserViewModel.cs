@@ -179,6 +179,12 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                     await DialogHost.Show(App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>(), ErrorModifyUserDialogManagerIdentifier);
                     return;
                 }
+                else if (passwordHashResponse.Status != ServiceOperationResultStatus.OK)
+                {
+                    App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>().SetDialog(DialogType.Error, Strings.PopupDialog_TextBox_WindowServiceOperationError_Text);
+                    await DialogHost.Show(App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>(), ErrorModifyUserDialogManagerIdentifier);
+                    return;
+                }
                 else
                 {
                     //Compare securely entered current password with db hash

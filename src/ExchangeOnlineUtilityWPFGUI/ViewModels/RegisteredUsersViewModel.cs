@@ -285,6 +285,7 @@ namespace ExchangeOnlineUtilityWPFGUI.ViewModels
                     PopupDialogViewModel? popupEntry = App.Current.ServiceProvider?.GetRequiredService<PopupDialogViewModel>()!;
                     popupEntry.SetDialog(DialogType.Error, Strings.ErrorInApplication_ResourceNotFound);
                     await DialogHost.Show(popupEntry, UserDialogIdentifier);
+                    return;
                 }
 
                 if (!string.IsNullOrEmpty(newUser.EmailAddress))
