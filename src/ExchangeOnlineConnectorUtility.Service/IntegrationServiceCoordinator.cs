@@ -131,8 +131,8 @@ public class IntegrationServiceCoordinator
                         }
 
                         // Check that the client is signed with the same certificate as this service
-                        X509Certificate2? clientCert = PipeClientInspector.GetClientCertificateFromPipe(pipeServer.SafePipeHandle.DangerousGetHandle());
-                        X509Certificate2? ownCert = GetOwnSignerCertificate();
+                        using X509Certificate2? clientCert = PipeClientInspector.GetClientCertificateFromPipe(pipeServer.SafePipeHandle.DangerousGetHandle());
+                        using X509Certificate2? ownCert = GetOwnSignerCertificate();
                         if (clientCert == null || ownCert == null)
                         {
                             Program.Logger.LogFatal("Client application authorization failed due to certificate issue. Rejecting connection.");
@@ -644,7 +644,7 @@ public class IntegrationServiceCoordinator
             {
                 Program.Logger.LogError("Server did not stop successfully");
             }
-            return true;
+            return success;
         }
         catch (Exception ex)
         {
@@ -659,8 +659,8 @@ public class IntegrationServiceCoordinator
         if (mailServer.IsRunning())
         {
             mailServer.StopServer();
-            result = StartServer();
         }
+        result = StartServer();
 
         return result;
     }

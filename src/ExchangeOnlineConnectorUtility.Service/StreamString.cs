@@ -55,7 +55,7 @@ public class StreamString
         while (totalRead < len)
         {
             int bytesRead = await ioStream.ReadAsync(inBuffer, totalRead, len - totalRead);
-            if (bytesRead == 0) break; // Stream closed unexpectedly
+            if (bytesRead == 0) return string.Empty; // Stream closed unexpectedly
             totalRead += bytesRead;
         }
 
