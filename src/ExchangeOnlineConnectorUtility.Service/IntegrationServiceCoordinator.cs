@@ -655,14 +655,12 @@ public class IntegrationServiceCoordinator
 
     private ServerResult RestartServer()
     {
-        ServerResult result = ServerResult.Success;
         if (mailServer.IsRunning())
         {
             mailServer.StopServer();
         }
-        result = StartServer();
 
-        return result;
+        return StartServer();
     }
 
     private bool CheckIsMailServerRunning()
